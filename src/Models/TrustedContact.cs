@@ -9,7 +9,7 @@ public partial class TrustedContact : ObservableObject
 {
     public string Number { get; set; } = "";
     public string Name { get; set; } = "";
-    public ContactPolicy Policy { get; set; } = ContactPolicy.Ask;
+    public ContactPolicy Policy { get; set; } = ContactPolicy.AskEachTime;
     public bool NotifyOnAutoSend { get; set; } = true;
     public DateTime AddedAt { get; set; } = DateTime.UtcNow;
     public DateTime? LastRequestAt { get; set; }

@@ -194,7 +194,7 @@ public class PingStore : IPingStore
         // persisted timestamps are UTC, so comparing against UTC-today
         // is the only semantically consistent definition.
         var today = DateTime.UtcNow.Date;
-        return _events.Count(e => e.Direction == PingDirection.Outgoing && e.When.Date == today);
+        return _events.Count(e => e.Direction == PingDirection.Sent && e.When.Date == today);
     }
 
     private void Trim()
