@@ -1,4 +1,4 @@
-using Microsoft.Maui.Storage;
+using StandIn;
 
 // The stand-ins keep static state, so the tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -8,5 +8,5 @@ namespace JallaTec.Tests;
 /// <summary>Base for tests: each starts from cleared stand-in state.</summary>
 public abstract class TestState
 {
-    protected TestState() => Preferences.Clear();
+    protected TestState() => Host.Reset();
 }
