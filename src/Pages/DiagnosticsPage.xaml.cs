@@ -61,7 +61,7 @@ public partial class DiagnosticsPage : ContentPage
 
     private async void OnGoHome(object sender, EventArgs e)
     {
-        try { await Shell.Current.GoToAsync("HomePage"); }
+        try { await Shell.Current.GoToAsync("//HomePage"); }
         catch (Exception ex) { await DisplayAlert("Navigation failed", ex.Message, "OK"); }
     }
 
