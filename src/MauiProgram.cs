@@ -25,6 +25,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<IPolicyStore, PolicyStore>();
         builder.Services.AddSingleton<ILocalizationService, LocalizationService>();
         builder.Services.AddSingleton<ILicenseService, LicenseService>();
+        builder.Services.AddSingleton<PingSender>();
 
         // Android implementations
         builder.Services.AddSingleton<ISmsService, AndroidSmsService>();

@@ -76,6 +76,24 @@ public partial class TrustedContact : ObservableObject
         }
     }
 
+    /// <summary>What the contact's rule does with its requests, for the row's action panel.</summary>
+    public string PolicySummary => Policy switch
+    {
+        ContactPolicy.AlwaysAllow => IsAllowTimed ? "Gets your location automatically until the time set." : "Gets your location automatically.",
+        ContactPolicy.Family => "Family: gets your location automatically, SOS included.",
+        ContactPolicy.Block => "Every request is declined.",
+        _ => "You are asked each time.",
+    };
+
+    /// <summary>The rule and how often the contact has asked, e.g. "⭐ Always allow · asked 3 times".</summary>
+    public string RelationshipStatusLabel => (Policy switch
+    {
+        ContactPolicy.AlwaysAllow => "⭐ Always allow",
+        ContactPolicy.Family => "🚨 Family",
+        ContactPolicy.Block => "🔕 Always deny",
+        _ => "⌛ Ask each time",
+    }) + (RequestCount > 0 ? $" · asked {RequestCount} times" : "");
+
     /// <summary>Optional contact photo (raw bytes).</summary>
     [ObservableProperty]
     private byte[]? _photoBytes;

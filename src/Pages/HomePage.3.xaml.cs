@@ -11,7 +11,7 @@ namespace JallaTec.Pages;
 
 public partial class HomePage : ContentPage
 {
-    private static DataTemplate CreatePingEventTemplate()
+    private DataTemplate CreatePingEventTemplate()
     {
         return new DataTemplate(() =>
         {
@@ -29,7 +29,7 @@ public partial class HomePage : ContentPage
             };
             row.SetBinding(VisualElement.BackgroundColorProperty, nameof(PingEvent.RowHighlight));
 
-            var rowTap = new TapGestureRecognizer();
+            var rowTap = new TapGestureRecognizer { Command = _vm.OpenDetailCommand };
             rowTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
             row.GestureRecognizers.Add(rowTap);
 
@@ -96,9 +96,9 @@ public partial class HomePage : ContentPage
             var timelineLabel = new Label { FontSize = 12 };
             timelineLabel.SetBinding(Label.TextProperty, nameof(PingEvent.ReceivedTimelineText));
 
-            var acceptButton = new Button { Text = "Accept" };
+            var acceptButton = new Button { Text = "Accept", Command = _vm.AcceptCommand };
             acceptButton.SetBinding(Button.CommandParameterProperty, ".");
-            var declineButton = new Button { Text = "Decline" };
+            var declineButton = new Button { Text = "Decline", Command = _vm.DeclineCommand };
             declineButton.SetBinding(Button.CommandParameterProperty, ".");
             var pendingActions = new HorizontalStackLayout { Spacing = 8, Children = { acceptButton, declineButton } };
             pendingActions.SetBinding(VisualElement.IsVisibleProperty, nameof(PingEvent.IsIncomingPending));
@@ -111,14 +111,20 @@ public partial class HomePage : ContentPage
             row.Add(details, 2);
 
             // Actions
-            var locateButton = new Button { Text = "Locate" };
+            // Locate opens the ping's detail; held, it shows the row's actions instead.
+            var locateButton = new Button { Text = "Locate", Command = _vm.OpenDetailCommand };
+            locateButton.Pressed += OnPingHoldPressed;
+            locateButton.Released += OnRowReleased;
             locateButton.SetBinding(Button.CommandParameterProperty, ".");
-            var menuButton = new Button { Text = "..." };
+            // "..." toggles the row's actions; held, it offers the replay menu.
+            var menuButton = new Button { Text = "...", Command = _vm.ToggleRowActionsCommand };
+            menuButton.Pressed += OnRowPressed;
+            menuButton.Released += OnRowReleased;
             menuButton.SetBinding(Button.CommandParameterProperty, ".");
 
-            var shareButton = new Button { Text = "Share" };
+            var shareButton = new Button { Text = "Share", Command = _vm.SharePingCommand };
             shareButton.SetBinding(Button.CommandParameterProperty, ".");
-            var deleteButton = new Button { Text = "Delete" };
+            var deleteButton = new Button { Text = "Delete", Command = _vm.DeletePingCommand };
             deleteButton.SetBinding(Button.CommandParameterProperty, ".");
             var actionMenu = new VerticalStackLayout { Spacing = 4, Children = { shareButton, deleteButton } };
             actionMenu.SetBinding(VisualElement.IsVisibleProperty, nameof(PingEvent.IsActionMenuVisible), BindingMode.TwoWay);

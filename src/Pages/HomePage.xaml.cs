@@ -21,6 +21,12 @@ public partial class HomePage : ContentPage
         _vm = vm;
         _settings = settings;
         WireScrollHooks();
+        SentList.ItemTemplate = CreatePingEventTemplate();
+        ReceivedList.ItemTemplate = CreatePingEventTemplate();
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(HomeViewModel.Contacts) or nameof(HomeViewModel.LatestLocated)) UpdateConnectedCard();
+        };
     }
 
     private bool _scrollHooksWired;
@@ -47,11 +53,20 @@ public partial class HomePage : ContentPage
     }
 
     private bool _onboardingNavigatedOnce;
+    private bool _diagnosticsShownOnce;
 
     protected override async void OnAppearing()
     {
         base.OnAppearing();
         try { _vm.Refresh(); } catch { }
+
+        // An error stored by the last run opens the diagnostics once, before the onboarding gate.
+        if (!_diagnosticsShownOnce && !string.IsNullOrEmpty(Preferences.Get("klocator.lastError", "")))
+        {
+            _diagnosticsShownOnce = true;
+            try { await Shell.Current.GoToAsync("DiagnosticsPage"); } catch { }
+            return;
+        }
 
         // First-launch onboarding gate. Only fires once per page instance (flag),
         // and only when OnboardingCompleted is still false.

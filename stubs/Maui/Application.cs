@@ -106,7 +106,7 @@ namespace Microsoft.Maui.Controls
     {
         private readonly List<Page> _stack = new();
 
-        public static Shell? Current => Application.Current?.Windows.FirstOrDefault()?.Page as Shell;
+        public static Shell Current => (Application.Current?.Windows.FirstOrDefault()?.Page as Shell)!;
 
         public IList<ShellContent> Items { get; } = new List<ShellContent>();
 

@@ -1,5 +1,5 @@
 // Stand-in for the MAUI Essentials members that the app calls. They answer from, and record
-// into, StandIn.Host: the device's fix, the granted permissions, what was opened and copied.
+// into, StandIn.Host: the device's fix, the granted permissions, what was opened, shared and copied.
 using StandIn;
 
 namespace Microsoft.Maui.ApplicationModel
@@ -109,6 +109,31 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
         }
 
         public static IClipboard Default { get; } = new Implementation();
+    }
+
+    public class ShareTextRequest
+    {
+        public string? Title { get; set; }
+        public string? Text { get; set; }
+    }
+
+    public interface IShare
+    {
+        Task RequestAsync(ShareTextRequest request);
+    }
+
+    public static class Share
+    {
+        private sealed class Implementation : IShare
+        {
+            public Task RequestAsync(ShareTextRequest request)
+            {
+                Host.Opened.Add($"share: {request.Text}");
+                return Task.CompletedTask;
+            }
+        }
+
+        public static IShare Default { get; } = new Implementation();
     }
 }
 
