@@ -100,6 +100,11 @@ namespace Microsoft.Maui.Controls
         {
             lock (Routes) Routes[route] = type;
         }
+
+        // Pages come from the app's service provider, so that their view models are injected.
+        internal static object Create(Type type) => IPlatformApplication.Current?.Services is { } services
+            ? ActivatorUtilities.GetServiceOrCreateInstance(services, type)
+            : Activator.CreateInstance(type)!;
     }
 
     public class Shell : Page
@@ -157,8 +162,7 @@ namespace Microsoft.Maui.Controls
                         throw new Exception($"Relative routing to shell elements is currently not supported. Try prefixing your uri with ///: ///{segment}");
                     throw new ArgumentException($"unable to figure out route for: {location}", nameof(state));
                 }
-                var services = IPlatformApplication.Current?.Services;
-                _stack.Add((Page)(services is null ? Activator.CreateInstance(type)! : ActivatorUtilities.GetServiceOrCreateInstance(services, type)));
+                _stack.Add((Page)Routing.Create(type));
             }
 
             var page = CurrentPage;

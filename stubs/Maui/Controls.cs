@@ -320,7 +320,7 @@ namespace Microsoft.Maui.Controls
         private readonly Func<object>? _load;
         public DataTemplate() { }
         public DataTemplate(Func<object> loadTemplate) => _load = loadTemplate;
-        public DataTemplate(Type type) => _load = () => Activator.CreateInstance(type)!;
+        public DataTemplate(Type type) => _load = () => Routing.Create(type);
         public object CreateContent() => _load?.Invoke() ?? throw new InvalidOperationException("Empty template");
     }
 

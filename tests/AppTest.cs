@@ -1,0 +1,53 @@
+using System.Reflection;
+using JallaTec.Services;
+using Microsoft.Extensions.DependencyInjection;
+using StandIn;
+using Xunit;
+
+namespace JallaTec.Tests;
+
+/// <summary>Starts the app as the platform does: MauiProgram builds it, the app creates its window and shell.</summary>
+public abstract class AppTest : TestState
+{
+    private sealed class Platform(IServiceProvider services) : IPlatformApplication
+    {
+        public IServiceProvider Services { get; } = services;
+        public IApplication Application => Services.GetRequiredService<IApplication>();
+    }
+
+    protected IServiceProvider Services => IPlatformApplication.Current!.Services;
+
+    protected T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    protected static Page Current => Shell.Current.CurrentPage!;
+
+    protected static T Vm<T>() => (T)Current.BindingContext!;
+
+    protected void Start(bool onboarded = true)
+    {
+        Host.Granted.UnionWith(new[]
+        {
+            "android.permission.SEND_SMS", "android.permission.RECEIVE_SMS", "android.permission.READ_SMS",
+            "android.permission.READ_CONTACTS", "android.permission.ACCESS_FINE_LOCATION", "android.permission.POST_NOTIFICATIONS",
+        });
+        new SettingsStore().OnboardingCompleted = onboarded;
+        IPlatformApplication.Current = new Platform(MauiProgram.CreateMauiApp().Services);
+        IPlatformApplication.Current.Application.CreateWindow(null);
+    }
+
+    protected static async Task<T> Open<T>(string route, Dictionary<string, object>? query = null)
+    {
+        await Shell.Current.GoToAsync(route, query ?? new Dictionary<string, object>());
+        return Assert.IsType<T>(Current.BindingContext ?? Current);
+    }
+
+    /// <summary>Raises a page's event handler, as a tap on the control wired to it does.</summary>
+    protected static void Raise(object page, string handler, EventArgs? args = null)
+        => page.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, new object?[] { null, args ?? EventArgs.Empty });
+
+    protected static async Task Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition());
+    }
+}

@@ -1,0 +1,139 @@
+using JallaTec.Models;
+using JallaTec.Pages;
+using JallaTec.Services;
+using JallaTec.ViewModels;
+using Microsoft.Maui.Devices.Sensors;
+using StandIn;
+using Xunit;
+
+namespace JallaTec.Tests;
+
+public class HomeTests : AppTest
+{
+    private const string Ann = "+4712345678";
+
+    private PingEvent Incoming()
+    {
+        var ping = new PingEvent { CorrelationId = "ab12", Direction = PingDirection.Received, PeerNumber = Ann, PeerName = "Ann", Status = PingStatus.Incoming };
+        Get<IPingStore>().Save(ping);
+        return ping;
+    }
+
+    [Fact]
+    public async Task HomeListsPingsAndAcceptSendsTheOwnersLocation()
+    {
+        Start();
+        Host.Fix = new Location(59.91, 10.75) { Accuracy = 8 };
+        var vm = Assert.IsType<HomeViewModel>(Assert.IsType<HomePage>(Current).BindingContext);
+        var ping = Incoming();
+        Assert.Same(ping, Assert.Single(vm.ReceivedPings));
+        Assert.True(ping.IsIncomingPending);
+
+        Host.Answers.Enqueue("Always allow");
+        await vm.AcceptCommand.ExecuteAsync(ping);
+
+        var reply = SmsProtocol.Parse(Assert.Single(Host.SentSms).Text);
+        Assert.Equal((SmsProtocol.MessageKind.Location, "ab12", 59.91), (reply.Kind, reply.CorrelationId, reply.Latitude));
+        Assert.Equal(PingStatus.Approved, ping.Status);
+        Assert.Equal(ContactPolicy.AlwaysAllow, Get<IPolicyStore>().PolicyFor(Ann));
+    }
+
+    [Fact]
+    public async Task DeclineSendsTheDenialAndBlockBlocks()
+    {
+        Start();
+        var vm = Get<HomeViewModel>();
+        var ping = Incoming();
+        await vm.DeclineCommand.ExecuteAsync(ping);
+        Assert.Empty(Host.SentSms);
+        Host.Answers.Enqueue("Block");
+        await vm.DeclineCommand.ExecuteAsync(ping);
+        Assert.Equal(SmsProtocol.MessageKind.Denial, SmsProtocol.Parse(Assert.Single(Host.SentSms).Text).Kind);
+        Assert.Equal(PingStatus.Declined, ping.Status);
+        Assert.True(Get<IPolicyStore>().IsBlocked(Ann));
+    }
+
+    [Fact]
+    public async Task AcceptWithoutAFixLeavesTheRequestWaiting()
+    {
+        Start();
+        var ping = Incoming();
+        Host.Answers.Enqueue("Allow once");
+        await Get<HomeViewModel>().AcceptCommand.ExecuteAsync(ping);
+        Assert.Empty(Host.SentSms);
+        Assert.True(ping.IsIncomingPending);
+    }
+
+    [Fact]
+    public void TickedRowsAreDeletedTogether()
+    {
+        Start();
+        var vm = Get<HomeViewModel>();
+        for (int i = 0; i < 3; i++) Get<IPingStore>().Save(new PingEvent { Direction = PingDirection.Sent, PeerNumber = $"{i}" });
+        vm.SentPings[0].IsSelected = vm.SentPings[2].IsSelected = true;
+        Assert.True(vm.IsSelectionMode);
+        vm.OpenDetailCommand.Execute(vm.SentPings[1]);
+        Assert.True(vm.SentPings[1].IsSelected);
+        vm.SentPings[1].IsSelected = false;
+        vm.DeleteSelectedCommand.Execute(null);
+        Assert.Single(vm.SentPings);
+        Assert.False(vm.IsSelectionMode);
+    }
+
+    [Fact]
+    public void ContactFiltersShowOnlyTheirRule()
+    {
+        Start();
+        var policy = Get<IPolicyStore>();
+        policy.SetTrust("+4711111111", "Fam", ContactPolicy.Family);
+        policy.SetTrust("+4722222222", "All", ContactPolicy.AlwaysAllow);
+        policy.SetTrust("+4733333333", "Ask", ContactPolicy.AskEachTime);
+        policy.SetTrust("+4744444444", "Deny", ContactPolicy.Block);
+        policy.SetAutoPingInterval("+4733333333", 60);
+        var vm = Get<HomeViewModel>();
+        string Names() => string.Join(",", vm.FilteredContacts.Select(c => c.Name));
+        vm.FilterContactsFamilyCommand.Execute(null); Assert.Equal("Fam", Names());
+        vm.FilterContactsAllowCommand.Execute(null); Assert.Equal("All", Names());
+        vm.FilterContactsAskCommand.Execute(null); Assert.Equal("Ask", Names());
+        vm.FilterContactsDenyCommand.Execute(null); Assert.Equal("Deny", Names());
+        vm.FilterContactsRecurringCommand.Execute(null); Assert.Equal("Ask", Names());
+        vm.FilterContactsAllCommand.Execute(null); Assert.Equal(4, vm.FilteredContacts.Count);
+        policy.RemoveTrust("+4711111111");
+        vm.FilterContactsFamilyCommand.Execute(null);
+        Assert.True(vm.HasNoContacts);
+    }
+
+    [Fact]
+    public async Task MoreMenuPausesAutoReplyAndOpensSettings()
+    {
+        Start();
+        var page = Assert.IsType<HomePage>(Current);
+        Host.Answers.Enqueue("🔕  Pause Auto-Reply");
+        Raise(page, "OnMoreMenuClicked");
+        Assert.True(Get<ISettingsStore>().IsCurrentlyMuted);
+        Host.Answers.Enqueue("⚙️  Settings");
+        Raise(page, "OnMoreMenuClicked");
+        await Until(() => Current is SettingsPage);
+    }
+
+    [Fact]
+    public async Task ConnectMenuRefusesAnEmptyNumberOpensANewOneAndRevokesAKnownOne()
+    {
+        Start();
+        var page = Assert.IsType<HomePage>(Current);
+        var entry = (Entry)typeof(HomePage).GetField("ConnectMenuPhoneEntry", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(page)!;
+        Raise(page, "OnConnectMenuValidateClicked");
+        Assert.Equal("Connect: Enter a phone number.", Host.Prompts.Last());
+
+        Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.Family);
+        entry.Text = Ann;
+        Raise(page, "OnConnectMenuValidateClicked");
+        Raise(page, "OnConnectMenuRevokeClicked");
+        Assert.Equal(ContactPolicy.AskEachTime, Get<IPolicyStore>().PolicyFor(Ann));
+
+        entry.Text = "+4799999999";
+        Raise(page, "OnConnectMenuValidateClicked");
+        await Until(() => Current is ContactPolicyPage);
+        await Until(() => Vm<ContactPolicyViewModel>().IsNewContact);
+    }
+}
