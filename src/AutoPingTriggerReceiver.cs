@@ -9,12 +9,12 @@ namespace JallaTec;
 
 /// <summary>Driven by the system alarm: fire an auto-ping then reschedule the peer.</summary>
 [BroadcastReceiver(Enabled = true, Exported = false)]
-[IntentFilter(new[] { "com.zalveren.locator.AUTOPING_TRIGGER" })]
+[IntentFilter(new[] { "com.kaizenapps.locator.AUTOPING_TRIGGER" })]
 public class AutoPingTriggerReceiver : BroadcastReceiver
 {
     public override void OnReceive(Context context, Intent intent)
     {
-        if (intent?.Action != "com.zalveren.locator.AUTOPING_TRIGGER") return;
+        if (intent?.Action != "com.kaizenapps.locator.AUTOPING_TRIGGER") return;
         string? number = intent.GetStringExtra("klocator.autoping.number");
         string? eventId = intent.GetStringExtra("klocator.autoping.eventid");
         if (string.IsNullOrEmpty(number)) return;

@@ -1,5 +1,8 @@
 // The stand-in device and user: what the host (Android and its owner) holds and answers.
 // The stand-ins read it and record into it; only tests and the example touch it.
+using System.Reflection;
+using Android.App;
+using Android.Content;
 using Microsoft.Maui.Devices.Sensors;
 
 namespace StandIn;
@@ -30,6 +33,12 @@ public static class Host
     public static string? ClipboardText { get; set; }
     /// <summary>Alarms set with AlarmManager: when, and what they deliver.</summary>
     public static List<(long TriggerAtMillis, Android.App.PendingIntent Intent)> Alarms { get; } = new();
+    /// <summary>True while a ringtone plays.</summary>
+    public static bool Ringing { get; set; }
+    /// <summary>How long the owner takes to answer an alert.</summary>
+    public static TimeSpan AlertDelay { get; set; }
+    /// <summary>The activity on screen.</summary>
+    public static Activity? Activity { get; private set; }
 
     public static void Reset()
     {
@@ -45,6 +54,42 @@ public static class Host
         PermissionRequests.Clear();
         ClipboardText = null;
         lock (Alarms) Alarms.Clear();
+        Ringing = false;
+        AlertDelay = TimeSpan.Zero;
+        Activity = null;
+    }
+
+    /// <summary>Starts the app as Android does: the application, then its launcher activity.</summary>
+    public static TActivity Launch<TApplication, TActivity>()
+        where TApplication : Microsoft.Maui.MauiApplication where TActivity : Activity, new()
+    {
+        var app = (TApplication)Activator.CreateInstance(typeof(TApplication), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer)!;
+        app.OnCreate();
+        var activity = new TActivity { Intent = app.PackageManager!.GetLaunchIntentForPackage(app.PackageName!) };
+        Activity = activity;
+        activity.PerformCreate();
+        return activity;
+    }
+
+    /// <summary>The owner taps a notification: its intent reaches the activity on screen.</summary>
+    public static void Tap(Notification notification)
+    {
+        if (notification.ContentIntent?.Intent is { } intent) Activity?.PerformNewIntent(intent);
+    }
+
+    /// <summary>An SMS arrives, split into parts as a carrier does, and goes to every SMS_RECEIVED receiver.</summary>
+    public static async Task DeliverSmsAsync(string from, string text)
+    {
+        var parts = Enumerable.Range(0, Math.Max(1, (text.Length + 152) / 153))
+            .Select(i => new Android.Telephony.SmsMessage(from, text.Substring(i * 153, Math.Min(153, text.Length - i * 153)))).ToArray();
+        var intent = new Intent(Android.Provider.Telephony.Sms.Intents.SmsReceivedAction);
+        intent.Extras["pdus"] = parts;
+        foreach (var receiver in typeof(Host).Assembly.GetTypes().Where(t => t.GetCustomAttributes<IntentFilterAttribute>()
+                     .Any(f => f.Actions.Contains(intent.Action))))
+        {
+            intent.Component = receiver;
+            await BroadcastReceiver.DeliverAsync(intent);
+        }
     }
 
     /// <summary>Fires every pending alarm: its intent is delivered to its receiver.</summary>

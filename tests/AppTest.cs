@@ -6,15 +6,9 @@ using Xunit;
 
 namespace JallaTec.Tests;
 
-/// <summary>Starts the app as the platform does: MauiProgram builds it, the app creates its window and shell.</summary>
+/// <summary>Starts the app as Android does: MainApplication builds it through MauiProgram, MainActivity opens its window.</summary>
 public abstract class AppTest : TestState
 {
-    private sealed class Platform(IServiceProvider services) : IPlatformApplication
-    {
-        public IServiceProvider Services { get; } = services;
-        public IApplication Application => Services.GetRequiredService<IApplication>();
-    }
-
     protected IServiceProvider Services => IPlatformApplication.Current!.Services;
 
     protected T Get<T>() where T : notnull => Services.GetRequiredService<T>();
@@ -23,7 +17,7 @@ public abstract class AppTest : TestState
 
     protected static T Vm<T>() => (T)Current.BindingContext!;
 
-    protected void Start(bool onboarded = true)
+    protected MainActivity Start(bool onboarded = true)
     {
         Host.Granted.UnionWith(new[]
         {
@@ -31,8 +25,7 @@ public abstract class AppTest : TestState
             "android.permission.READ_CONTACTS", "android.permission.ACCESS_FINE_LOCATION", "android.permission.POST_NOTIFICATIONS",
         });
         new SettingsStore().OnboardingCompleted = onboarded;
-        IPlatformApplication.Current = new Platform(MauiProgram.CreateMauiApp().Services);
-        IPlatformApplication.Current.Application.CreateWindow(null);
+        return Host.Launch<MainApplication, MainActivity>();
     }
 
     protected static async Task<T> Open<T>(string route, Dictionary<string, object>? query = null)

@@ -97,8 +97,8 @@ public class PageTests : AppTest
     [Fact]
     public async Task ContactPageSavesANewContactAndPingsIt()
     {
-        Start();
         Host.Contacts.Add(new HostContact("7", "Ann", Ann));
+        Start();
         var vm = await Open<ContactPolicyViewModel>("ContactPolicyPage", new() { ["number"] = Ann });
         await Until(() => vm.Contact.Name == "Ann");
         Assert.True(vm.IsNewContact);
@@ -180,15 +180,17 @@ public class PageTests : AppTest
     [Fact]
     public async Task PickContactFiltersAndHandsTheContactBack()
     {
-        Start();
         Host.Contacts.AddRange(new[] { new HostContact("1", "Ann", Ann), new HostContact("2", "Bob", "+4798765432") });
+        Start();
         var compose = await Open<ComposePingViewModel>("ComposePingPage");
         Host.Granted.Remove("android.permission.READ_CONTACTS");
         await compose.PickContactCommand.ExecuteAsync(null);
-        var vm = Vm<PickContactViewModel>();
-        await Until(() => vm.Message != "");
+        await Until(() => Vm<PickContactViewModel>().Message == "Allow access to your contacts to pick one.");
         Host.Granted.Add("android.permission.READ_CONTACTS");
-        await vm.LoadAsync();
+        await Vm<PickContactViewModel>().GoBackCommand.ExecuteAsync(null);
+        await compose.PickContactCommand.ExecuteAsync(null);
+        var vm = Vm<PickContactViewModel>();
+        await Until(() => vm.Contacts.Count == 2);
         vm.SearchText = "bo";
         var bob = Assert.Single(vm.Contacts);
         await vm.ChooseCommand.ExecuteAsync(bob);

@@ -5,12 +5,26 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Controls.Shapes;
 using System.ComponentModel;
 #if ANDROID
+using CommunityToolkit.Mvvm.Messaging;
 using JallaTec.Platforms.Android;
 #endif
 namespace JallaTec.Pages;
 
 public partial class HomePage : ContentPage
 {
+    // The Android side's SOS alarm reaches the home screen, which offers its stop.
+    private void WireSosAlarm()
+    {
+#if ANDROID
+        WeakReferenceMessenger.Default.Register<SosAlarmMessage>(this, (_, m) =>
+            MainThread.BeginInvokeOnMainThread(async () =>
+            {
+                await DisplayAlert($"🚨 SOS from {m.FromName}", $"{m.FromName} ({m.FromNumber}) needs you. Your location was sent.", "Stop alarm");
+                await SosAlarm.StopAsync();
+            }));
+#endif
+    }
+
     private DataTemplate CreatePingEventTemplate()
     {
         return new DataTemplate(() =>

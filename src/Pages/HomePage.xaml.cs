@@ -21,6 +21,7 @@ public partial class HomePage : ContentPage
         _vm = vm;
         _settings = settings;
         WireScrollHooks();
+        WireSosAlarm();
         SentList.ItemTemplate = CreatePingEventTemplate();
         ReceivedList.ItemTemplate = CreatePingEventTemplate();
         _vm.PropertyChanged += (_, e) =>

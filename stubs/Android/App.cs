@@ -18,7 +18,7 @@ namespace Android.App
         public virtual void OnCreate() { }
     }
 
-    public class Activity : ContextWrapper
+    public partial class Activity : ContextWrapper
     {
         /// <summary>The activity marked MainLauncher, which the launch intent opens.</summary>
         internal static Type? Launcher => typeof(Activity).Assembly.GetTypes()
@@ -31,6 +31,8 @@ namespace Android.App
         public bool MainLauncher { get; set; }
         public bool Exported { get; set; }
         public string? Theme { get; set; }
+        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
+        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -104,6 +104,7 @@ namespace Android.Content
     {
         public bool Enabled { get; set; }
         public bool Exported { get; set; }
+        public string? Permission { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -51,25 +51,21 @@ namespace Microsoft.Maui.Controls
         internal void SendAppearing() => OnAppearing();
         internal void SendDisappearing() => OnDisappearing();
 
-        public Task DisplayAlert(string title, string message, string cancel)
-        {
-            Host.Prompts.Add($"{title}: {message}");
-            return Task.CompletedTask;
-        }
+        public async Task DisplayAlert(string title, string message, string cancel)
+            => await Answer($"{title}: {message}");
 
-        public Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
-        {
-            Host.Prompts.Add($"{title}: {message}");
-            return Task.FromResult(Next() == accept);
-        }
+        public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
+            => await Answer($"{title}: {message}") == accept;
 
-        public Task<string> DisplayActionSheet(string? title, string? cancel, string? destruction, params string[] buttons)
-        {
-            Host.Prompts.Add($"{title}: {string.Join(" | ", buttons)}");
-            return Task.FromResult(Next() ?? cancel!);
-        }
+        public async Task<string> DisplayActionSheet(string? title, string? cancel, string? destruction, params string[] buttons)
+            => await Answer($"{title}: {string.Join(" | ", buttons)}") ?? cancel!;
 
-        private static string? Next() => Host.Answers.Count > 0 ? Host.Answers.Dequeue() : null;
+        private static async Task<string?> Answer(string prompt)
+        {
+            lock (Host.Prompts) Host.Prompts.Add(prompt);
+            if (Host.AlertDelay > TimeSpan.Zero) await Task.Delay(Host.AlertDelay);
+            lock (Host.Answers) return Host.Answers.Count > 0 ? Host.Answers.Dequeue() : null;
+        }
     }
 
     public class ContentPage : Page
