@@ -104,14 +104,17 @@ public class HomeTests : AppTest
     }
 
     [Fact]
-    public async Task MoreMenuPausesAutoReplyAndOpensSettings()
+    public async Task MoreMenuPausesAutoReplySharesTheAppAndOpensSettings()
     {
         Start();
         var page = Assert.IsType<HomePage>(Current);
         Host.Answers.Enqueue("🔕  Pause Auto-Reply");
         Raise(page, "OnMoreMenuClicked");
         Assert.True(Get<ISettingsStore>().IsCurrentlyMuted);
-        Host.Answers.Enqueue("⚙️  Settings");
+        Host.Answers.Enqueue("📤  Share this App");
+        Raise(page, "OnMoreMenuClicked");
+        await Until(() => Host.Opened.Any(o => o.Contains("content://com.kaizenapps.locator.shareprovider/cache/zalrevio_locator_share.jpg")));
+                Host.Answers.Enqueue("⚙️  Settings");
         Raise(page, "OnMoreMenuClicked");
         await Until(() => Current is SettingsPage);
     }

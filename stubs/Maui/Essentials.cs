@@ -4,10 +4,15 @@ using StandIn;
 
 namespace Microsoft.Maui.ApplicationModel
 {
+    /// <summary>Runs the action at once, one at a time, as the one main thread would.</summary>
     public static class MainThread
     {
-        public static bool IsMainThread => true;
-        public static void BeginInvokeOnMainThread(Action action) => action();
+        private static readonly object Gate = new();
+
+        public static void BeginInvokeOnMainThread(Action action)
+        {
+            lock (Gate) action();
+        }
     }
 
     public interface IAppInfo
