@@ -9,7 +9,7 @@ namespace Android.OS
 
     public interface IParcelable { }
 
-    public enum BuildVersionCodes { O = 26, Q = 29, Tiramisu = 33, UpsideDownCake = 34 }
+    public enum BuildVersionCodes { O = 26, UpsideDownCake = 34 }
 
     public sealed class Build : Java.Lang.Object
     {

@@ -95,18 +95,9 @@ namespace Microsoft.Maui.Controls
         public bool IsEnabled { get; set; } = true;
         public double WidthRequest { get; set; } = -1;
         public double HeightRequest { get; set; } = -1;
-        public double Width { get; private set; } = -1;
-        public double Height { get; private set; } = -1;
         public IList<TriggerBase> Triggers { get; } = new List<TriggerBase>();
 
         public event EventHandler? SizeChanged;
-
-        /// <summary>Stand-in for the layout pass giving the element its size.</summary>
-        internal void Arrange(double width, double height)
-        {
-            Width = width; Height = height;
-            SizeChanged?.Invoke(this, EventArgs.Empty);
-        }
     }
 
     public class View : VisualElement
@@ -162,7 +153,6 @@ namespace Microsoft.Maui.Controls
         internal readonly Dictionary<IView, (int Column, int Row)> Cells = new();
         public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new();
         public double ColumnSpacing { get; set; }
-        public double RowSpacing { get; set; }
     }
 
     public static class GridExtensions
@@ -342,13 +332,6 @@ namespace Microsoft.Maui.Controls
         public object? CommandParameter { get; set; }
 
         public event EventHandler<TappedEventArgs>? Tapped;
-
-        /// <summary>Stand-in for the platform's tap: runs the command and raises Tapped.</summary>
-        internal void SendTapped(View sender)
-        {
-            if (Command?.CanExecute(CommandParameter) ?? true) Command?.Execute(CommandParameter);
-            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
-        }
     }
 
     public abstract class TriggerBase : BindableObject { }
