@@ -8,6 +8,8 @@ namespace JallaTec.Pages;
 public partial class HomePage : ContentPage
 {
     private DeviceLocation? _myFix;
+
+    private static string T(string key) => LocStatic.Current?[key] ?? key;
     private string? _chosenNumber;
 
     // ── Row holds ───────────────────────────────────────────────────────────────
@@ -33,11 +35,11 @@ public partial class HomePage : ContentPage
         _myFix = await _vm.GetMyLocationAsync();
         if (_myFix is null)
         {
-            StatusLabel.Text = "No location fix yet. Check that location is on and allowed.";
+            StatusLabel.Text = T("Status_NoFix");
             CoordsPanel.IsVisible = false;
             return;
         }
-        StatusLabel.Text = $"Your location at {_myFix.When.ToLocalTime():HH:mm}";
+        StatusLabel.Text = string.Format(T("Status_Fix"), _myFix.When.ToLocalTime());
         CoordsLabel.Text = string.Create(CultureInfo.InvariantCulture, $"{_myFix.Latitude:F5}, {_myFix.Longitude:F5}")
                            + (_myFix.AccuracyMeters > 0 ? $" (±{_myFix.AccuracyMeters:F0} m)" : "");
         CoordsPanel.IsVisible = true;
@@ -140,7 +142,7 @@ public partial class HomePage : ContentPage
         var number = entry.Text?.Trim() ?? "";
         if (!number.Any(char.IsDigit))
         {
-            await DisplayAlert("Connect", "Enter a phone number.", "OK");
+            await DisplayAlert(T("Connect"), T("Enter_Phone"), "OK");
             return;
         }
         if (_vm.FindContact(number) is not null)
