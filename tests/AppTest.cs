@@ -38,6 +38,10 @@ public abstract class AppTest : TestState
     protected static void Raise(object page, string handler, EventArgs? args = null)
         => page.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, new object?[] { null, args ?? EventArgs.Empty });
 
+    /// <summary>A named element of a page (an x:Name field).</summary>
+    protected static T Named<T>(object page, string name)
+        => (T)page.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!;
+
     protected static async Task Until(Func<bool> condition)
     {
         for (int i = 0; i < 250 && !condition(); i++) await Task.Delay(20);

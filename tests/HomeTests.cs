@@ -124,7 +124,7 @@ public class HomeTests : AppTest
     {
         Start();
         var page = Assert.IsType<HomePage>(Current);
-        var entry = (Entry)typeof(HomePage).GetField("ConnectMenuPhoneEntry", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(page)!;
+        var entry = Named<Entry>(page, "ConnectMenuPhoneEntry");
         Raise(page, "OnConnectMenuValidateClicked");
         Assert.StartsWith("Connect: Enter", Host.Prompts.Last());
 
@@ -138,5 +138,37 @@ public class HomeTests : AppTest
         Raise(page, "OnConnectMenuValidateClicked");
         await Until(() => Current is ContactPolicyPage);
         await Until(() => Vm<ContactPolicyViewModel>().IsNewContact);
+    }
+
+    [Fact]
+    public void ConnectedCardShowsTheContactsThatShareAutomatically()
+    {
+        Start();
+        var page = Assert.IsType<HomePage>(Current);
+        Assert.False(Named<Border>(page, "ConnectedChildCard").IsVisible);
+        Get<IPolicyStore>().SetTrust("+4733333333", "Cy", ContactPolicy.AskEachTime);
+        Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.Family);
+        Get<IPolicyStore>().SetAutoPingInterval(Ann, 60);
+        Get<IPingStore>().Save(new PingEvent { PeerNumber = Ann, Latitude = 1, Longitude = 2, ResultReceivedAt = DateTime.UtcNow.AddMinutes(-12) });
+        Assert.True(Named<Border>(page, "ConnectedChildCard").IsVisible);
+        Assert.Single(Named<StackLayout>(page, "ConnectedChildPill").Children);
+        Assert.Equal(("Ann", "12 minutes ago"), (Named<Label>(page, "ConnectedChildName").Text, Named<Label>(page, "ConnectedChildMinutes").Text));
+        Assert.True(Named<Border>(page, "ChildRecurringBadge").IsVisible);
+    }
+
+    [Fact]
+    public async Task LocateButtonShowsTheOwnersFixOnTheMap()
+    {
+        Start();
+        var page = Assert.IsType<HomePage>(Current);
+        Raise(page, "OnFetchLocationClicked");
+        await Until(() => Named<Label>(page, "StatusLabel").Text is "Status_NoFix" or "No location fix yet. Check that location is on and allowed.");
+        Assert.False(Named<StackLayout>(page, "CoordsPanel").IsVisible);
+
+        Host.Fix = new Location(59.913868, 10.752245) { Accuracy = 7 };
+        Raise(page, "OnFetchLocationClicked");
+        await Until(() => Named<StackLayout>(page, "CoordsPanel").IsVisible);
+        Assert.Equal("59.91387, 10.75225 (±7 m)", Named<Label>(page, "CoordsLabel").Text);
+        Assert.Contains("marker=59.913868,10.752245", Assert.IsType<UrlWebViewSource>(Named<WebView>(page, "Map").Source).Url);
     }
 }
