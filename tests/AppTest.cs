@@ -25,7 +25,10 @@ public abstract class AppTest : TestState
             "android.permission.READ_CONTACTS", "android.permission.ACCESS_FINE_LOCATION", "android.permission.POST_NOTIFICATIONS",
         });
         new SettingsStore().OnboardingCompleted = onboarded;
-        return Host.Launch<MainApplication, MainActivity>();
+        var activity = Host.Launch<MainApplication, MainActivity>();
+        // The app loads its translations in the background; the tests read their text.
+        Assert.True(SpinWait.SpinUntil(() => Get<ILocalizationService>()["Menu_Close_Option"] != "Menu_Close_Option", 5000));
+        return activity;
     }
 
     protected static async Task<T> Open<T>(string route, Dictionary<string, object>? query = null)

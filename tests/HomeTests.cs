@@ -126,7 +126,7 @@ public class HomeTests : AppTest
         var page = Assert.IsType<HomePage>(Current);
         var entry = Named<Entry>(page, "ConnectMenuPhoneEntry");
         Raise(page, "OnConnectMenuValidateClicked");
-        Assert.StartsWith("Connect: Enter", Host.Prompts.Last());
+        Assert.Equal("Connect: Enter a phone number", Host.Prompts.Last());
 
         Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.Family);
         entry.Text = Ann;
@@ -162,7 +162,7 @@ public class HomeTests : AppTest
         Start();
         var page = Assert.IsType<HomePage>(Current);
         Raise(page, "OnFetchLocationClicked");
-        await Until(() => Named<Label>(page, "StatusLabel").Text is "Status_NoFix" or "No location fix yet. Check that location is on and allowed.");
+        await Until(() => Named<Label>(page, "StatusLabel").Text == "No location fix yet. Check that location is on and allowed.");
         Assert.False(Named<StackLayout>(page, "CoordsPanel").IsVisible);
 
         Host.Fix = new Location(59.913868, 10.752245) { Accuracy = 7 };
