@@ -65,7 +65,8 @@ public class SmsReceiver : BroadcastReceiver
                 await OnLocationAsync(services, from, parsed);
                 break;
             case SmsProtocol.MessageKind.Denial:
-                await OnAnswerAsync(services, from, parsed.CorrelationId, evt => evt.Status = PingStatus.Denied,
+                await OnAnswerAsync(services, from, parsed.CorrelationId,
+                    evt => { evt.Status = PingStatus.Denied; return Task.CompletedTask; },
                     (n, name) => n.NotifyDenied(name));
                 break;
             case SmsProtocol.MessageKind.SosAck:
@@ -83,6 +84,15 @@ public class SmsReceiver : BroadcastReceiver
                ?? number;
     }
 
+    private static PingEvent Received(string from, string name, string correlationId) => new()
+    {
+        CorrelationId = correlationId,
+        Direction = PingDirection.Received,
+        PeerNumber = from,
+        PeerName = name,
+        IsContactSaved = name != from,
+    };
+
     private static async Task OnRequestAsync(Context context, IServiceProvider services, string from, string correlationId, bool silent)
     {
         var policy = services.GetRequiredService<IPolicyStore>();
@@ -95,15 +105,8 @@ public class SmsReceiver : BroadcastReceiver
         if (services.GetRequiredService<ISettingsStore>().IsCurrentlyMuted) return;
 
         string name = await NameOfAsync(services, from);
-        var evt = new PingEvent
-        {
-            CorrelationId = correlationId,
-            Direction = PingDirection.Received,
-            PeerNumber = from,
-            PeerName = name,
-            IsContactSaved = name != from,
-            IsSilent = silent,
-        };
+        var evt = Received(from, name, correlationId);
+        evt.IsSilent = silent;
         switch (policy.PolicyFor(from))
         {
             case ContactPolicy.AlwaysAllow:
@@ -139,15 +142,8 @@ public class SmsReceiver : BroadcastReceiver
         policy.RecordSosSent(from);
 
         string name = await NameOfAsync(services, from);
-        var evt = new PingEvent
-        {
-            CorrelationId = correlationId,
-            Direction = PingDirection.Received,
-            PeerNumber = from,
-            PeerName = name,
-            IsContactSaved = true,
-            Status = PingStatus.Failed,
-        };
+        var evt = Received(from, name, correlationId);
+        evt.Status = PingStatus.Failed;
         var settings = services.GetRequiredService<ISettingsStore>();
         var fix = await services.GetRequiredService<ILocationService>().GetCurrentAsync(settings.Accuracy);
         if (fix is not null && await services.GetRequiredService<ISmsService>()
@@ -192,10 +188,6 @@ public class SmsReceiver : BroadcastReceiver
         if (services.GetService<INotificationService>() is { } n)
             notify(n, string.IsNullOrEmpty(evt.PeerName) ? await NameOfAsync(services, from) : evt.PeerName);
     }
-
-    private static Task OnAnswerAsync(IServiceProvider services, string from, string correlationId,
-        Action<PingEvent> apply, Action<INotificationService, string> notify)
-        => OnAnswerAsync(services, from, correlationId, evt => { apply(evt); return Task.CompletedTask; }, notify);
 
     private static double DistanceMeters(double lat1, double lng1, double lat2, double lng2)
     {

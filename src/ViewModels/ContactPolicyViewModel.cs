@@ -109,9 +109,9 @@ public partial class ContactPolicyViewModel : ObservableObject, IQueryAttributab
 
     private void SetAutoPing(int minutes)
     {
+        // A saved contact is the store's own row, so it now holds the snapped interval.
         _policy.SetAutoPingInterval(Contact.Number, minutes);
-        var stored = _policy.TrustedContacts.FirstOrDefault(t => PolicyStore.NormaliseNumber(t.Number) == PolicyStore.NormaliseNumber(Contact.Number));
-        if (stored is { AutoPingIntervalMinutes: > 0 }) _scheduler.Schedule(stored.Number, stored.AutoPingIntervalMinutes);
+        if (Contact.AutoPingIntervalMinutes > 0) _scheduler.Schedule(Contact.Number, Contact.AutoPingIntervalMinutes);
         else _scheduler.Cancel(Contact.Number);
         RefreshContact();
     }

@@ -46,12 +46,8 @@ public partial class LicenseViewModel : ObservableObject
     [RelayCommand]
     private async Task Activate()
     {
+        // The service refuses an empty key before any call.
         ErrorMessage = SuccessMessage = "";
-        if (string.IsNullOrWhiteSpace(LicenseKey))
-        {
-            ErrorMessage = "Enter a licence key.";
-            return;
-        }
         IsActivating = true;
         try { Show(await _license.ActivateAsync(LicenseKey)); }
         finally { IsActivating = false; }
