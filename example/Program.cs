@@ -28,7 +28,8 @@ for (int i = 0; i + 1 < args.Length; i += 2)
     }
 }
 
-Host.Launch<MainApplication, MainActivity>();
+Host.StartProcess<MainApplication>();
+Host.Open<MainActivity>();
 Console.WriteLine($"Started: {Shell.Current.CurrentPage?.GetType().Name}");
 
 int printedSms = 0, printedNotifications = 0;

@@ -9,6 +9,8 @@ namespace StandIn;
 
 public sealed record HostContact(string Id, string Name, string Number, byte[]? Photo = null);
 
+public sealed record HostPlace(double Latitude, double Longitude, string Locality, string AdminArea, string CountryName, string AddressLine);
+
 public static class Host
 {
     /// <summary>The device's current fix; null when it has none.</summary>
@@ -17,6 +19,8 @@ public static class Host
     public static HashSet<string> Granted { get; } = new();
     /// <summary>The phone's address book.</summary>
     public static List<HostContact> Contacts { get; } = new();
+    /// <summary>The places the geocoder knows.</summary>
+    public static List<HostPlace> Places { get; } = new();
     /// <summary>Answers for DisplayAlert / DisplayActionSheet, in order; an empty queue cancels.</summary>
     public static Queue<string?> Answers { get; } = new();
     /// <summary>Every alert and action sheet shown: its title and message.</summary>
@@ -46,6 +50,7 @@ public static class Host
         Fix = null;
         Granted.Clear();
         Contacts.Clear();
+        Places.Clear();
         Answers.Clear();
         Prompts.Clear();
         SentSms.Clear();
@@ -57,18 +62,19 @@ public static class Host
         Ringing = false;
         AlertDelay = TimeSpan.Zero;
         Activity = null;
+        CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset(); // a new process has no recipients
     }
 
-    /// <summary>Starts the app as Android does: the application, then its launcher activity.</summary>
-    public static TActivity Launch<TApplication, TActivity>()
-        where TApplication : Microsoft.Maui.MauiApplication where TActivity : Activity, new()
+    /// <summary>Starts the app's process as Android does, also when an SMS or alarm wakes it: the application alone.</summary>
+    public static void StartProcess<TApplication>() where TApplication : Microsoft.Maui.MauiApplication
+        => ((TApplication)Activator.CreateInstance(typeof(TApplication), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer)!).OnCreate();
+
+    /// <summary>The owner opens the app from the launcher: its launch activity starts.</summary>
+    public static void Open<TActivity>() where TActivity : Activity, new()
     {
-        var app = (TApplication)Activator.CreateInstance(typeof(TApplication), IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer)!;
-        app.OnCreate();
-        var activity = new TActivity { Intent = app.PackageManager!.GetLaunchIntentForPackage(app.PackageName!) };
-        Activity = activity;
-        activity.PerformCreate();
-        return activity;
+        var context = Android.App.Application.Context;
+        Activity = new TActivity { Intent = context.PackageManager!.GetLaunchIntentForPackage(context.PackageName!) };
+        Activity.PerformCreate();
     }
 
     /// <summary>The owner taps a notification: its intent reaches the activity on screen.</summary>

@@ -85,12 +85,15 @@ public class AndroidTests : AppTest
         Assert.Equal(PingStatus.Pending, ping.Status);
 
         Host.Fix = new Location(59.90, 10.75);
+        Host.Places.Add(new HostPlace(60.39, 5.32, "Bergen", "Vestland", "Norway", "Torgallmenningen 1, Bergen"));
+        Host.Places.Add(new HostPlace(59.949, 10.756, "Oslo", "Oslo", "Norway", "Ullevålsveien 1, Oslo"));
         var fix = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
         await Sms(SmsProtocol.BuildLocationReply(59.95, 10.75, ping.CorrelationId, fix));
         Assert.Equal((PingStatus.Located, 59.95, fix), (ping.Status, ping.Latitude!.Value, ping.GpsFixTakenAtUtc!.Value));
         Assert.InRange(ping.DistanceMeters!.Value, 5500, 5600);
         Assert.InRange(ping.BearingDegrees!.Value, 0, 0.01);
         Assert.NotNull(ping.ResultReceivedAt);
+        Assert.Equal(("Oslo", null, "Norway"), (ping.City, ping.State, ping.Country));
         Assert.Equal("Ann replied with location", Assert.Single(Host.Notifications).Title);
     }
 
@@ -124,6 +127,22 @@ public class AndroidTests : AppTest
         await Sms(SmsProtocol.BuildSosRequest("Ann", "sos2"));
         Assert.False(Host.Ringing);
         Assert.Equal(2, Host.SentSms.Count);
+    }
+
+    [Fact]
+    public async Task SosThatWakesTheClosedAppIsOfferedItsStopOnceWhenTheAppOpens()
+    {
+        Start(open: false);
+        Host.Fix = new Location(59.9, 10.7);
+        Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.AskEachTime);
+        await Sms(SmsProtocol.BuildSosRequest("Ann", "sos1"));
+        Assert.True(Host.Ringing);
+        Assert.Empty(Host.Prompts);
+
+        Host.Open<MainActivity>();
+        await Until(() => Host.SentSms.Count == 2);
+        Assert.Equal((Kind.SosAck, "sos1"), (Sent(1).Kind, Sent(1).CorrelationId));
+        Assert.Single(Host.Prompts, p => p.StartsWith("🚨 SOS from Ann"));
     }
 
     [Fact]

@@ -17,7 +17,8 @@ public abstract class AppTest : TestState
 
     protected static T Vm<T>() => (T)Current.BindingContext!;
 
-    protected MainActivity Start(bool onboarded = true)
+    /// <param name="open">False when an SMS or alarm wakes the app without its window.</param>
+    protected void Start(bool onboarded = true, bool open = true)
     {
         Host.Granted.UnionWith(new[]
         {
@@ -25,10 +26,10 @@ public abstract class AppTest : TestState
             "android.permission.READ_CONTACTS", "android.permission.ACCESS_FINE_LOCATION", "android.permission.POST_NOTIFICATIONS",
         });
         new SettingsStore().OnboardingCompleted = onboarded;
-        var activity = Host.Launch<MainApplication, MainActivity>();
+        Host.StartProcess<MainApplication>();
+        if (open) Host.Open<MainActivity>();
         // The app loads its translations in the background; the tests read their text.
         Assert.True(SpinWait.SpinUntil(() => Get<ILocalizationService>()["Menu_Close_Option"] != "Menu_Close_Option", 5000));
-        return activity;
     }
 
     protected static async Task<T> Open<T>(string route, Dictionary<string, object>? query = null)

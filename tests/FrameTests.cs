@@ -74,7 +74,8 @@ public class LocalizationTests : TestState
         await loc.SetLanguageAsync("es");
         Assert.Equal("Conectar", loc["Connect"]);
         Assert.Equal("es", new LocalizationService().CurrentLanguage);
-        Assert.Contains("Item[]", changed);
+        // MAUI re-reads a {i18n:Translate} binding ("[Key]") only on "Item", "Item[Key]" or no name.
+        Assert.Contains(changed, name => name is "Item" or "" or null);
     }
 
     [Fact]

@@ -145,12 +145,13 @@ public class HomeTests : AppTest
     {
         Start();
         var page = Assert.IsType<HomePage>(Current);
-        Assert.False(Named<Border>(page, "ConnectedChildCard").IsVisible);
+        // With no one connected yet, the card still offers its + to connect the first contact.
+        Assert.True(Named<Border>(page, "ConnectedChildCard").IsVisible && Named<Grid>(page, "ChildIdentityRow").IsVisible);
+        Assert.Equal("", Named<Label>(page, "ConnectedChildName").Text);
         Get<IPolicyStore>().SetTrust("+4733333333", "Cy", ContactPolicy.AskEachTime);
         Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.Family);
         Get<IPolicyStore>().SetAutoPingInterval(Ann, 60);
         Get<IPingStore>().Save(new PingEvent { PeerNumber = Ann, Latitude = 1, Longitude = 2, ResultReceivedAt = DateTime.UtcNow.AddMinutes(-12) });
-        Assert.True(Named<Border>(page, "ConnectedChildCard").IsVisible);
         Assert.Single(Named<StackLayout>(page, "ConnectedChildPill").Children);
         Assert.Equal(("Ann", "12 minutes ago"), (Named<Label>(page, "ConnectedChildName").Text, Named<Label>(page, "ConnectedChildMinutes").Text));
         Assert.True(Named<Border>(page, "ChildRecurringBadge").IsVisible);

@@ -196,16 +196,21 @@ public class PageTests : AppTest
         await vm.ChooseCommand.ExecuteAsync(bob);
         Assert.Same(compose, Vm<ComposePingViewModel>());
         Assert.Equal(("+4798765432", "Bob"), (compose.Number, compose.Name));
+        compose.Number = "+47 98765432";
+        Assert.Equal("Bob", compose.Name);
+        compose.Number = "+4798765433";
+        Assert.Equal("", compose.Name);
     }
 
     [Fact]
     public async Task PingDetailShowsTheLocationAndDeletesAScheduledPing()
     {
         Start();
-        var located = new PingEvent { PeerNumber = Ann, Status = PingStatus.Located, Latitude = 59.9, Longitude = 10.75, AccuracyMeters = 12, DistanceMeters = 2500, BearingDegrees = 90 };
+        var located = new PingEvent { PeerNumber = Ann, Direction = PingDirection.Received, Status = PingStatus.AutoApproved, Latitude = 59.9, Longitude = 10.75, AccuracyMeters = 12, DistanceMeters = 2500, BearingDegrees = 90 };
         Get<IPingStore>().Save(located);
         var vm = await Open<PingDetailViewModel>("PingDetailPage", new() { ["id"] = located.Id });
         Assert.Equal(("59.900000, 10.750000 (±12 m)", "2.5 km, bearing 90°"), (vm.CoordinatesText, vm.DistanceText));
+        Assert.StartsWith("Received ", vm.TimesText);
         await vm.OpenInMapsCommand.ExecuteAsync(null);
         Assert.Equal("https://maps.google.com/?q=59.900000,10.750000", Assert.Single(Host.Opened));
 
@@ -241,6 +246,10 @@ public class PageTests : AppTest
         vm.Rows[0].IsChecked = vm.Rows[1].IsChecked = true;
         await vm.SendCommand.ExecuteAsync(null);
         Assert.Equal(new[] { Ann, "+4798765432" }, Host.SentSms.Select(s => s.To));
+        Assert.Equal("Sent 2 of 2 pings.", vm.StatusMessage);
+        Host.Granted.Remove("android.permission.SEND_SMS");
+        await vm.SendCommand.ExecuteAsync(null);
+        Assert.Equal("Sent 0 of 2 pings.", vm.StatusMessage);
     }
 
     [Fact]

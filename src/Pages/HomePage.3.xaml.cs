@@ -12,16 +12,27 @@ namespace JallaTec.Pages;
 
 public partial class HomePage : ContentPage
 {
+    private SosAlarmMessage? _sosOffered;
+
     // The Android side's SOS alarm reaches the home screen, which offers its stop.
     private void WireSosAlarm()
     {
 #if ANDROID
-        WeakReferenceMessenger.Default.Register<SosAlarmMessage>(this, (_, m) =>
-            MainThread.BeginInvokeOnMainThread(async () =>
-            {
-                await DisplayAlert($"🚨 SOS from {m.FromName}", $"{m.FromName} ({m.FromNumber}) needs you. Your location was sent.", "Stop alarm");
-                await SosAlarm.StopAsync();
-            }));
+        WeakReferenceMessenger.Default.Register<SosAlarmMessage>(this, (_, m) => OfferSosStop(m));
+#endif
+    }
+
+    // Once for each alarm: also one that began before this screen existed (the SMS woke the app).
+    private void OfferSosStop(SosAlarmMessage? m)
+    {
+#if ANDROID
+        MainThread.BeginInvokeOnMainThread(async () =>
+        {
+            if (m is null || ReferenceEquals(m, _sosOffered)) return;
+            _sosOffered = m;
+            await DisplayAlert($"🚨 SOS from {m.FromName}", $"{m.FromName} ({m.FromNumber}) needs you. Your location was sent.", "Stop alarm");
+            await SosAlarm.StopAsync();
+        });
 #endif
     }
 

@@ -63,13 +63,18 @@ public partial class HomePage : ContentPage
         };
     }
 
-    // ── Connected card: the contacts that share automatically ──────────────────
+    // ── Connected card: the contacts that share automatically, and + to connect one ──
     private void UpdateConnectedCard()
     {
         var connected = _vm.Contacts.Where(c => c.Policy is ContactPolicy.AlwaysAllow or ContactPolicy.Family).ToList();
-        ConnectedChildCard.IsVisible = connected.Count > 0;
+        ConnectedChildCard.IsVisible = ChildIdentityRow.IsVisible = true;
         ConnectedChildPill.Clear();
-        if (connected.Count == 0) return;
+        if (connected.Count == 0)
+        {
+            ConnectedChildName.Text = ConnectedChildMinutes.Text = "";
+            ChildRecurringBadge.IsVisible = ChildAllowUntilBadge.IsVisible = false;
+            return;
+        }
         foreach (var c in connected)
         {
             var pill = new Button { Text = c.Name, CommandParameter = c };
@@ -79,7 +84,6 @@ public partial class HomePage : ContentPage
         var chosen = connected.FirstOrDefault(c => c.Number == _chosenNumber) ?? connected[0];
         var key = PolicyStore.NormaliseNumber(chosen.Number);
         var located = _vm.SentPings.FirstOrDefault(p => p.Latitude is not null && PolicyStore.NormaliseNumber(p.PeerNumber) == key);
-        ChildIdentityRow.IsVisible = true;
         ConnectedChildName.Text = chosen.Name;
         ConnectedChildMinutes.Text = located?.ResultReceivedAt is DateTime at
             ? $"{(int)(DateTime.UtcNow - at).TotalMinutes} minutes ago"

@@ -60,6 +60,9 @@ public partial class HomePage : ContentPage
     {
         base.OnAppearing();
         try { _vm.Refresh(); } catch { }
+#if ANDROID
+        OfferSosStop(Platforms.Android.SosAlarm.Sounding);
+#endif
 
         // An error stored by the last run opens the diagnostics once, before the onboarding gate.
         if (!_diagnosticsShownOnce && !string.IsNullOrEmpty(Preferences.Get("klocator.lastError", "")))

@@ -24,7 +24,7 @@ public static class LocStatic
 /// <summary>
 /// Translations from Resources/Raw/i18n/{code}.json. A key the chosen language lacks falls
 /// back to English, and one English lacks too to the key itself. The choice is kept in
-/// Preferences; raising "Item[]" refreshes every text bound through the indexer.
+/// Preferences; raising "Item" (the name MAUI gives the indexer) refreshes every text bound through it.
 /// </summary>
 public class LocalizationService : ILocalizationService
 {
@@ -68,7 +68,7 @@ public class LocalizationService : ILocalizationService
 
     private void Raise()
     {
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentLanguage)));
     }
 }

@@ -17,6 +17,12 @@ public partial class ComposePingViewModel : ObservableObject, IQueryAttributable
     [ObservableProperty] private int _delayMinutes = 15;
     [ObservableProperty] private string _statusMessage = "";
 
+    // A number that no longer matches the picked contact drops its name.
+    partial void OnNumberChanged(string? oldValue, string newValue)
+    {
+        if (PolicyStore.NormaliseNumber(oldValue ?? "") != PolicyStore.NormaliseNumber(newValue)) Name = "";
+    }
+
     /// <summary>PickContactPage hands back the chosen contact as "contact".</summary>
     public void ApplyQueryAttributes(IDictionary<string, object> query)
     {

@@ -43,8 +43,8 @@ public partial class GroupPingViewModel : ObservableObject
         foreach (var row in ticked)
         {
             // The free limit applies to each ping; once it stops one, the rest wait too.
-            if (await _sender.SendAsync(row.Contact.Number, row.Contact.Name) is null) break;
-            sent++;
+            if (await _sender.SendAsync(row.Contact.Number, row.Contact.Name) is not { } evt) break;
+            if (evt.Status != PingStatus.Failed) sent++;
         }
         StatusMessage = $"Sent {sent} of {ticked.Count} pings.";
     }

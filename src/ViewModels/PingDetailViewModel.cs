@@ -30,7 +30,8 @@ public partial class PingDetailViewModel : ObservableObject, IQueryAttributable
     public bool HasLocation => Ping?.Latitude is not null && Ping.Longitude is not null;
 
     public string TimesText => Ping is null ? "" :
-        $"{(Ping.ScheduledForUtc is DateTime at ? $"Scheduled for {at.ToLocalTime():g}" : $"Sent {Ping.When.ToLocalTime():g}")}"
+        (Ping.ScheduledForUtc is DateTime at ? $"Scheduled for {at.ToLocalTime():g}"
+            : $"{(Ping.Direction == PingDirection.Received ? "Received" : "Sent")} {Ping.When.ToLocalTime():g}")
         + (Ping.ResultReceivedAt is DateTime r ? $" · answered {r.ToLocalTime():g}" : "");
 
     public string CoordinatesText => !HasLocation ? "" :

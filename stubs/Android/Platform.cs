@@ -1,6 +1,6 @@
 // Stand-in for Android.OS, Android.Telephony, Android.Locations, Android.Manifest and
 // Android.Resource (.NET for Android): SmsManager records each SMS in StandIn.Host.SentSms,
-// the last-known location is the host's fix, and no geocoder is present.
+// the last-known location is the host's fix, and the geocoder answers from the host's places.
 using StandIn;
 
 namespace Android.OS
@@ -102,19 +102,33 @@ namespace Android.Locations
 
     public sealed class Address : Java.Lang.Object
     {
+        private string? _line;
         public string? Locality { get; set; }
         public string? SubLocality { get; set; }
         public string? SubAdminArea { get; set; }
         public string? AdminArea { get; set; }
         public string? CountryName { get; set; }
-        public string? GetAddressLine(int index) => null;
+        public string? GetAddressLine(int index) => index == 0 ? _line : null;
+        public void SetAddressLine(int index, string? line) { if (index == 0) _line = line; }
     }
 
+    /// <summary>The OS geocoder over Host.Places: the nearest place within 5 km, or none.</summary>
     public sealed class Geocoder : Java.Lang.Object
     {
         public Geocoder(Android.Content.Context context) { }
-        public static bool IsPresent => false;
-        public IList<Address>? GetFromLocation(double latitude, double longitude, int maxResults) => null;
+        public static bool IsPresent => true;
+
+        public IList<Address>? GetFromLocation(double latitude, double longitude, int maxResults)
+            => Host.Places
+                .Select(p => (Place: p, Km: 111.2 * Math.Sqrt(Math.Pow(p.Latitude - latitude, 2)
+                    + Math.Pow((p.Longitude - longitude) * Math.Cos(latitude * Math.PI / 180), 2))))
+                .Where(p => p.Km <= 5).OrderBy(p => p.Km).Take(maxResults)
+                .Select(p =>
+                {
+                    var address = new Address { Locality = p.Place.Locality, AdminArea = p.Place.AdminArea, CountryName = p.Place.CountryName };
+                    address.SetAddressLine(0, p.Place.AddressLine);
+                    return address;
+                }).ToList();
     }
 }
 

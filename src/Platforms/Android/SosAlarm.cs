@@ -16,7 +16,9 @@ public static class SosAlarm
     private static readonly object Gate = new();
     private static Ringtone? _ringtone;
     private static DateTime _startedUtc;
-    private static string _number = "", _correlationId = "";
+
+    /// <summary>The alarm that sounds now, if any: a home screen that opens later offers its stop.</summary>
+    public static SosAlarmMessage? Sounding { get; private set; }
 
     public static void Start(Context context, string fromName, string fromNumber, string correlationId)
     {
@@ -27,24 +29,23 @@ public static class SosAlarm
             if (_ringtone is null) return;
             if (OperatingSystem.IsAndroidVersionAtLeast(28)) _ringtone.Looping = true;
             _ringtone.Play();
-            (_startedUtc, _number, _correlationId) = (DateTime.UtcNow, fromNumber, correlationId);
+            (_startedUtc, Sounding) = (DateTime.UtcNow, new SosAlarmMessage(fromName, fromNumber, correlationId));
         }
-        WeakReferenceMessenger.Default.Send(new SosAlarmMessage(fromName, fromNumber, correlationId));
+        WeakReferenceMessenger.Default.Send(Sounding);
     }
 
     public static async Task StopAsync()
     {
-        string number, correlationId;
+        SosAlarmMessage alarm;
         int seconds;
         lock (Gate)
         {
             if (_ringtone is null) return;
             _ringtone.Stop();
-            _ringtone = null;
-            (number, correlationId) = (_number, _correlationId);
+            (_ringtone, alarm, Sounding) = (null, Sounding!, null);
             seconds = (int)(DateTime.UtcNow - _startedUtc).TotalSeconds;
         }
         if (IPlatformApplication.Current?.Services.GetService<ISmsService>() is { } sms)
-            await sms.SendAsync(number, SmsProtocol.BuildSosAck(correlationId, seconds));
+            await sms.SendAsync(alarm.FromNumber, SmsProtocol.BuildSosAck(alarm.CorrelationId, seconds));
     }
 }
