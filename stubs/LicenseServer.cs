@@ -1,4 +1,4 @@
-// Stand-in for the product's licence server: an HTTP server on 127.0.0.1 that reads each
+// Stand-in for the product's license server: an HTTP server on 127.0.0.1 that reads each
 // activation or refresh and always refuses it. Point the app at it with the Preferences
 // setting LicenseService.KeyServer.
 using System.Net;
@@ -37,7 +37,7 @@ public sealed class LicenseServer : IDisposable
             catch { return; }
             var request = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             lock (Requests) Requests.Add(request);
-            var body = Encoding.UTF8.GetBytes("{\"responseResult\":\"Failed\",\"message\":\"This licence key is not valid.\"}");
+            var body = Encoding.UTF8.GetBytes("{\"responseResult\":\"Failed\",\"message\":\"This license key is not valid.\"}");
             ctx.Response.StatusCode = 403;
             ctx.Response.ContentType = "application/json";
             await ctx.Response.OutputStream.WriteAsync(body);

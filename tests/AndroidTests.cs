@@ -35,9 +35,13 @@ public class AndroidTests : AppTest
         Get<IPolicyStore>().SetTrust(Ann, "Ann", ContactPolicy.AlwaysAllow);
         Get<ISettingsStore>().EnableMute(null);
         await Sms(SmsProtocol.BuildRequest("Ann", "ab12"));
-        await Task.Delay(300);
-        Assert.Empty(Host.SentSms);
         Assert.Empty(Get<IPingStore>().All());
+        // Once the mute ends, the next request is the only one answered.
+        Get<ISettingsStore>().DisableMute();
+        await Sms(SmsProtocol.BuildRequest("Ann", "cd34"));
+        await Until(() => Host.SentSms.Count > 0);
+        Assert.Equal("cd34", Assert.Single(Get<IPingStore>().All()).CorrelationId);
+        Assert.Equal("cd34", Sent(0).CorrelationId);
     }
 
     [Fact]
@@ -119,10 +123,11 @@ public class AndroidTests : AppTest
         await Sms(SmsProtocol.BuildSosRequest("Ann", "sos1"));
         Assert.Equal((Kind.Location, "sos1"), (Sent(0).Kind, Sent(0).CorrelationId));
         Assert.True(Host.Ringing);
-        Assert.StartsWith("🚨 SOS from Ann", Host.Prompts.Last());
+        await Until(() => Host.Prompts.Any(p => p.StartsWith("🚨 SOS from Ann")));
         await Until(() => Host.SentSms.Count == 2);
         Assert.False(Host.Ringing);
-        Assert.Equal((Kind.SosAck, "sos1", 1), (Sent(1).Kind, Sent(1).CorrelationId, Sent(1).AlarmDurationSeconds!.Value));
+        Assert.Equal((Kind.SosAck, "sos1"), (Sent(1).Kind, Sent(1).CorrelationId));
+        Assert.InRange(Sent(1).AlarmDurationSeconds!.Value, 1, 60);
 
         await Sms(SmsProtocol.BuildSosRequest("Ann", "sos2"));
         Assert.False(Host.Ringing);

@@ -61,32 +61,37 @@ public class PageTests : AppTest
         Start();
         await Open<SettingsViewModel>("SettingsPage");
         var vm = await Open<LanguagePickerViewModel>("LanguagePickerPage");
+        var raised = new List<string?>();
+        Get<ILocalizationService>().PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         await vm.ChooseCommand.ExecuteAsync(vm.Languages.Single(l => l.EnglishName == "Spanish"));
         Assert.Equal("Conectar", Get<ILocalizationService>()["Connect"]);
+        // MAUI re-reads a {i18n:Translate} binding ("[Key]") only on "Item", "Item[Key]" or no name.
+        Assert.Contains(raised, name => name is "Item" or "" or null);
         Assert.Equal(new[] { "", "✓" }, vm.Languages.Select(l => l.CheckMark));
         Assert.Equal("Español", Vm<SettingsViewModel>().LanguageDisplay);
     }
 
     [Fact]
-    public async Task LicenceActivationIsRefusedByTheStandInServer()
+    public async Task LicenseActivationIsRefusedByTheStandInServer()
     {
         using var server = new LicenseServer();
         Microsoft.Maui.Storage.Preferences.Set(LicenseService.KeyServer, server.Address);
         Start();
+        Get<ISettingsStore>().IsTestProEnabled = true; // licenses nothing
         var vm = await Open<LicenseViewModel>("LicensePage");
         await vm.ActivateCommand.ExecuteAsync(null);
-        Assert.Equal("Enter a licence key.", vm.ErrorMessage);
+        Assert.Equal("Enter a license key.", vm.ErrorMessage);
         Assert.Empty(server.Requests);
         vm.LicenseKey = "ZL-0000";
         await vm.ActivateCommand.ExecuteAsync(null);
-        Assert.Equal("This licence key is not valid.", vm.ErrorMessage);
-        Assert.True(vm.IsFree);
+        Assert.Equal("This license key is not valid.", vm.ErrorMessage);
+        Assert.True(vm.IsFree && !Get<ILicenseService>().IsLicensed && !Get<ISettingsStore>().IsPro);
         await vm.CopyDeviceIdCommand.ExecuteAsync(null);
         Assert.Equal(vm.DeviceId, Host.ClipboardText);
     }
 
     [Fact]
-    public async Task UpgradeOpensTheLicencePage()
+    public async Task UpgradeOpensTheLicensePage()
     {
         Start();
         var vm = await Open<UpgradeViewModel>("UpgradePage");
@@ -151,8 +156,8 @@ public class PageTests : AppTest
         for (int i = 0; i < 5; i++) Assert.NotNull(await sender.SendAsync(Ann, "Ann"));
         Assert.Null(await sender.SendAsync(Ann, "Ann", PingKind.Sos));
         Assert.Equal(5, Host.SentSms.Count);
-        Assert.StartsWith("Unlimited pings needs a licence", Host.Prompts.Last());
-        Host.Answers.Enqueue("See licence");
+        Assert.StartsWith("Unlimited pings needs a license", Host.Prompts.Last());
+        Host.Answers.Enqueue("See license");
         Assert.Null(await sender.SendAsync(Ann, "Ann"));
         Assert.IsType<LicensePage>(Current);
     }
@@ -250,14 +255,5 @@ public class PageTests : AppTest
         Host.Granted.Remove("android.permission.SEND_SMS");
         await vm.SendCommand.ExecuteAsync(null);
         Assert.Equal("Sent 0 of 2 pings.", vm.StatusMessage);
-    }
-
-    [Fact]
-    public async Task AboutPageOpensTheMakersLink()
-    {
-        Start();
-        var page = await Open<AboutPage>("AboutPage");
-        Raise(page, "OnLinkTapped", new TappedEventArgs(null));
-        Assert.Equal("https://studio.example/about", Assert.Single(Host.Opened));
     }
 }

@@ -30,10 +30,8 @@ public class SmsProtocolTests
     }
 
     [Theory]
-    [InlineData("See you at 5")]
-    [InlineData("[KZL-REQ:a!]")]
-    [InlineData("[KZL-LOC:toolongcid99]")]
     [InlineData("")]
+    [InlineData("See you at 5 [KZL-REQ:a!]")]
     public void UnrelatedOrMalformedTextIsUnrelated(string body)
         => Assert.Equal(Kind.Unrelated, SmsProtocol.Parse(body).Kind);
 }

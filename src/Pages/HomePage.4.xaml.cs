@@ -77,7 +77,7 @@ public partial class HomePage : ContentPage
         }
         foreach (var c in connected)
         {
-            var pill = new Button { Text = c.Name, CommandParameter = c };
+            var pill = new Button { Text = c.Name };
             pill.Clicked += (_, _) => { _chosenNumber = c.Number; UpdateConnectedCard(); };
             ConnectedChildPill.Add(pill);
         }

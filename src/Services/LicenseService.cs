@@ -11,21 +11,21 @@ public interface ILicenseService
     string? LicenseKey { get; }
     string? LicenseType { get; }
     DateTime? ValidUntil { get; }
-    /// <summary>The id that identifies this phone to the licence server.</summary>
+    /// <summary>The id that identifies this phone to the license server.</summary>
     string DeviceId { get; }
     Task<LicenseResult> ActivateAsync(string licenseKey);
     Task<LicenseResult> RefreshAsync();
 }
 
 /// <summary>
-/// Activates and refreshes a licence key against the licence server. Only the server's
+/// Activates and refreshes a license key against the license server. Only the server's
 /// success answer stores the key and sets <see cref="ISettingsStore.IsPro"/>; any other
 /// answer, or none, leaves the app unlicensed and hands back the server's message.
 /// </summary>
 public class LicenseService : ILicenseService
 {
     public const string DefaultServer = "https://locator-app.example/api/license";
-    /// <summary>Preferences key that points the service at another licence server.</summary>
+    /// <summary>Preferences key that points the service at another license server.</summary>
     public const string KeyServer = "klocator.license.server";
     private const string KeyLicense = "klocator.license.key";
     private const string KeyType = "klocator.license.type";
@@ -69,14 +69,14 @@ public class LicenseService : ILicenseService
 
     public async Task<LicenseResult> ActivateAsync(string licenseKey)
     {
-        if (string.IsNullOrWhiteSpace(licenseKey)) return new(false, "Enter a licence key.");
+        if (string.IsNullOrWhiteSpace(licenseKey)) return new(false, "Enter a license key.");
         return await AskServerAsync(licenseKey.Trim(), "activate");
     }
 
     public async Task<LicenseResult> RefreshAsync()
     {
         var key = LicenseKey;
-        if (key is null) return new(false, "No licence key has been activated on this phone.");
+        if (key is null) return new(false, "No license key has been activated on this phone.");
         return await AskServerAsync(key, "refresh");
     }
 
@@ -104,25 +104,25 @@ public class LicenseService : ILicenseService
             ok = response.IsSuccessStatusCode;
             try { answer = await response.Content.ReadFromJsonAsync<LicenseResponse>(); }
             catch { answer = null; }
-            if (answer is null) return new(false, $"The licence server answered {(int)response.StatusCode}.");
+            if (answer is null) return new(false, $"The license server answered {(int)response.StatusCode}.");
         }
         catch (Exception ex)
         {
-            return new(false, $"The licence server could not be reached: {ex.Message}");
+            return new(false, $"The license server could not be reached: {ex.Message}");
         }
 
         if (!ok || !string.Equals(answer.ResponseResult, "Success", StringComparison.OrdinalIgnoreCase))
         {
-            // A refusal of the key already on this phone ends its licence.
+            // A refusal of the key already on this phone ends its license.
             if (remark == "refresh") _settings.IsPro = false;
-            return new(false, answer.Message ?? "The licence server refused this key.");
+            return new(false, answer.Message ?? "The license server refused this key.");
         }
 
         Preferences.Set(KeyLicense, key);
         Preferences.Set(KeyType, answer.LicenseType ?? "");
         Preferences.Set(KeyValidUntil, answer.LicenseValidUpto?.ToUniversalTime().ToBinary() ?? 0L);
         _settings.IsPro = true;
-        return new(true, answer.Message ?? "Licence activated.");
+        return new(true, answer.Message ?? "License activated.");
     }
 
     private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;

@@ -11,11 +11,20 @@ public partial class ComposePingViewModel : ObservableObject, IQueryAttributable
 
     public ComposePingViewModel(PingSender sender) => _sender = sender;
 
-    [ObservableProperty] private string _number = "";
-    [ObservableProperty] private string _name = "";
-    [ObservableProperty] private bool _sendLater;
-    [ObservableProperty] private int _delayMinutes = 15;
-    [ObservableProperty] private string _statusMessage = "";
+    [ObservableProperty]
+    private string _number = "";
+
+    [ObservableProperty]
+    private string _name = "";
+
+    [ObservableProperty]
+    private bool _sendLater;
+
+    [ObservableProperty]
+    private int _delayMinutes = 15;
+
+    [ObservableProperty]
+    private string _statusMessage = "";
 
     // A number that no longer matches the picked contact drops its name.
     partial void OnNumberChanged(string? oldValue, string newValue)

@@ -27,9 +27,14 @@ public partial class ContactPolicyViewModel : ObservableObject, IQueryAttributab
         nameof(AutoPingShortLabel), nameof(AutoPingHint))]
     private TrustedContact _contact = new();
 
-    [ObservableProperty] private bool _isNewContact;
-    [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private string _busyMessage = "";
+    [ObservableProperty]
+    private bool _isNewContact;
+
+    [ObservableProperty]
+    private bool _isBusy;
+
+    [ObservableProperty]
+    private string _busyMessage = "";
 
     public bool IsAskEachTime => Contact.Policy == ContactPolicy.AskEachTime;
     public bool IsAlwaysAllow => Contact.Policy == ContactPolicy.AlwaysAllow;

@@ -28,7 +28,8 @@ public partial class GroupPingViewModel : ObservableObject
 
     public IReadOnlyList<GroupPingRow> Rows { get; }
 
-    [ObservableProperty] private string _statusMessage = "";
+    [ObservableProperty]
+    private string _statusMessage = "";
 
     [RelayCommand]
     private async Task Send()

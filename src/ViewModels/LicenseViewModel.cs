@@ -16,7 +16,7 @@ public partial class LicenseViewModel : ObservableObject
         RefreshStatus();
     }
 
-    public string HeaderTitle => "Licence";
+    public string HeaderTitle => "License";
     public string DeviceId => _license.DeviceId;
 
     [ObservableProperty]
@@ -27,13 +27,26 @@ public partial class LicenseViewModel : ObservableObject
     public string StatusText => IsPro ? $"Licensed ({_license.LicenseType ?? "Pro"})" : "Free version";
     public Color StatusColor => IsPro ? Colors.Green : Colors.Gray;
 
-    [ObservableProperty] private string _activeLicenseKey = "";
-    [ObservableProperty] private bool _showValidity;
-    [ObservableProperty] private string _validityText = "";
-    [ObservableProperty] private string _licenseKey = "";
-    [ObservableProperty] private string _errorMessage = "";
-    [ObservableProperty] private string _successMessage = "";
-    [ObservableProperty] private bool _isActivating;
+    [ObservableProperty]
+    private string _activeLicenseKey = "";
+
+    [ObservableProperty]
+    private bool _showValidity;
+
+    [ObservableProperty]
+    private string _validityText = "";
+
+    [ObservableProperty]
+    private string _licenseKey = "";
+
+    [ObservableProperty]
+    private string _errorMessage = "";
+
+    [ObservableProperty]
+    private string _successMessage = "";
+
+    [ObservableProperty]
+    private bool _isActivating;
 
     public void RefreshStatus()
     {

@@ -18,11 +18,20 @@ public partial class PickAllowUntilViewModel : ObservableObject, IQueryAttributa
         _selectedTime = new TimeSpan(start.Hour, start.Minute, 0);
     }
 
-    [ObservableProperty] private string _contactName = "";
-    [ObservableProperty] private string _number = "";
-    [ObservableProperty] private DateTime _selectedDate;
-    [ObservableProperty] private TimeSpan _selectedTime;
-    [ObservableProperty] private string _statusMessage = "";
+    [ObservableProperty]
+    private string _contactName = "";
+
+    [ObservableProperty]
+    private string _number = "";
+
+    [ObservableProperty]
+    private DateTime _selectedDate;
+
+    [ObservableProperty]
+    private TimeSpan _selectedTime;
+
+    [ObservableProperty]
+    private string _statusMessage = "";
 
     public DateTime MinDate => DateTime.Today;
     public DateTime MaxDate => DateTime.Today.AddYears(1);

@@ -15,8 +15,11 @@ public partial class PickContactViewModel : ObservableObject
 
     public ObservableCollection<PhoneContact> Contacts { get; } = new();
 
-    [ObservableProperty] private string _searchText = "";
-    [ObservableProperty] private string _message = "";
+    [ObservableProperty]
+    private string _searchText = "";
+
+    [ObservableProperty]
+    private string _message = "";
 
     partial void OnSearchTextChanged(string value) => ApplyFilter();
 

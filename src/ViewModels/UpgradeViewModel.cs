@@ -4,7 +4,7 @@ using JallaTec.Services;
 
 namespace JallaTec.ViewModels;
 
-/// <summary>The app sells licences, not store purchases: upgrading opens the licence page.</summary>
+/// <summary>The app sells licenses, not store purchases: upgrading opens the license page.</summary>
 public partial class UpgradeViewModel : ObservableObject
 {
     private readonly ILicenseService _license;
@@ -17,7 +17,7 @@ public partial class UpgradeViewModel : ObservableObject
     private async Task Restore()
     {
         var result = await _license.RefreshAsync();
-        await Shell.Current.DisplayAlert("Restore licence", result.Message, "OK");
+        await Shell.Current.DisplayAlert("Restore license", result.Message, "OK");
     }
 
     [RelayCommand] private Task GoBack() => Shell.Current.GoToAsync("..");

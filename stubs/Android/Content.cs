@@ -113,7 +113,6 @@ namespace Android.Content
         public IntentFilterAttribute(string[] actions) => Actions = actions;
         public string[] Actions { get; }
         public int Priority { get; set; }
-        public string[]? Categories { get; set; }
     }
 
     public sealed class ContentResolver : Java.Lang.Object

@@ -52,9 +52,8 @@ namespace Android.Media
     public sealed class Ringtone : Java.Lang.Object
     {
         public bool Looping { get; set; }
-        public bool IsPlaying { get; private set; }
-        public void Play() => Host.Ringing = IsPlaying = true;
-        public void Stop() => Host.Ringing = IsPlaying = false;
+        public void Play() => Host.Ringing = true;
+        public void Stop() => Host.Ringing = false;
     }
 
     public sealed class RingtoneManager : Java.Lang.Object

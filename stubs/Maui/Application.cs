@@ -34,7 +34,6 @@ namespace Microsoft.Maui.Controls
 
     public class Window : Element, IWindow
     {
-        public Window() { }
         public Window(Page page) => Page = page;
         public Page? Page { get; set; }
     }
@@ -47,7 +46,6 @@ namespace Microsoft.Maui.Controls
         protected virtual void OnDisappearing() { }
         protected virtual bool OnBackButtonPressed() => false;
 
-        public bool SendBackButtonPressed() => OnBackButtonPressed();
         internal void SendAppearing() => OnAppearing();
         internal void SendDisappearing() => OnDisappearing();
 
@@ -114,8 +112,6 @@ namespace Microsoft.Maui.Controls
         public Page? CurrentPage => _stack.LastOrDefault();
 
         public Task GoToAsync(ShellNavigationState state) => GoToAsync(state, true, null);
-
-        public Task GoToAsync(ShellNavigationState state, bool animate) => GoToAsync(state, animate, null);
 
         public Task GoToAsync(ShellNavigationState state, IDictionary<string, object> parameters) => GoToAsync(state, true, parameters);
 

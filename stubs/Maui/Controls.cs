@@ -12,8 +12,7 @@ namespace Microsoft.Maui.Controls
 {
     public sealed class BindableProperty
     {
-        internal BindableProperty(string propertyName) => PropertyName = propertyName;
-        public string PropertyName { get; }
+        internal BindableProperty(string propertyName) { }
     }
 
     public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource, OneTime }
@@ -26,7 +25,6 @@ namespace Microsoft.Maui.Controls
 
     public sealed class Binding : BindingBase
     {
-        public Binding() { }
         public Binding(string path, BindingMode mode = BindingMode.Default, IValueConverter? converter = null,
             object? converterParameter = null, string? stringFormat = null, object? source = null)
         {
@@ -90,9 +88,7 @@ namespace Microsoft.Maui.Controls
         public static readonly BindableProperty IsVisibleProperty = new(nameof(IsVisible));
 
         public Color? BackgroundColor { get; set; }
-        public Brush? Background { get; set; }
         public bool IsVisible { get; set; } = true;
-        public bool IsEnabled { get; set; } = true;
         public double WidthRequest { get; set; } = -1;
         public double HeightRequest { get; set; } = -1;
         public IList<TriggerBase> Triggers { get; } = new List<TriggerBase>();
@@ -114,7 +110,6 @@ namespace Microsoft.Maui.Controls
         private int Alignment { get; }
         public static readonly LayoutOptions Start = new(0);
         public static readonly LayoutOptions Center = new(1);
-        public static readonly LayoutOptions End = new(2);
         public static readonly LayoutOptions Fill = new(3);
     }
 
@@ -169,12 +164,7 @@ namespace Microsoft.Maui.Controls
         public double Spacing { get; set; }
     }
 
-    public enum StackOrientation { Vertical, Horizontal }
-
-    public class StackLayout : StackBase
-    {
-        public StackOrientation Orientation { get; set; }
-    }
+    public class StackLayout : StackBase { }
 
     public class VerticalStackLayout : StackBase { }
 
@@ -198,7 +188,6 @@ namespace Microsoft.Maui.Controls
         public Thickness Padding { get; set; }
         public double StrokeThickness { get; set; } = 1;
         public IShape? StrokeShape { get; set; }
-        public Brush? Stroke { get; set; }
     }
 
     public enum FontAttributes { None = 0, Bold = 1, Italic = 2 }
@@ -226,21 +215,12 @@ namespace Microsoft.Maui.Controls
         public event EventHandler? Clicked;
         public event EventHandler? Pressed;
         public event EventHandler? Released;
-
-        public void SendClicked()
-        {
-            if (Command?.CanExecute(CommandParameter) ?? true) Command?.Execute(CommandParameter);
-            Clicked?.Invoke(this, EventArgs.Empty);
-        }
-        public void SendPressed() => Pressed?.Invoke(this, EventArgs.Empty);
-        public void SendReleased() => Released?.Invoke(this, EventArgs.Empty);
     }
 
     public class ImageButton : View
     {
         public ImageSource? Source { get; set; }
         public event EventHandler? Clicked;
-        public void SendClicked() => Clicked?.Invoke(this, EventArgs.Empty);
     }
 
     public class Entry : View
@@ -277,11 +257,6 @@ namespace Microsoft.Maui.Controls
 
     public abstract class WebViewSource { }
 
-    public class HtmlWebViewSource : WebViewSource
-    {
-        public string? Html { get; set; }
-    }
-
     public class UrlWebViewSource : WebViewSource
     {
         public string? Url { get; set; }
@@ -294,13 +269,10 @@ namespace Microsoft.Maui.Controls
 
     public enum ScrollToPosition { MakeVisible, Start, Center, End }
 
-    public enum SelectionMode { None, Single, Multiple }
-
     public class CollectionView : View
     {
         public IEnumerable? ItemsSource { get; set; }
         public DataTemplate? ItemTemplate { get; set; }
-        public SelectionMode SelectionMode { get; set; }
 
         public void ScrollTo(int index, int groupIndex = -1, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) { }
     }
@@ -318,11 +290,7 @@ namespace Microsoft.Maui.Controls
 
     public abstract class GestureRecognizer : Element, IGestureRecognizer { }
 
-    public sealed class TappedEventArgs : EventArgs
-    {
-        public TappedEventArgs(object? parameter) => Parameter = parameter;
-        public object? Parameter { get; }
-    }
+    public sealed class TappedEventArgs : EventArgs { }
 
     public sealed class TapGestureRecognizer : GestureRecognizer
     {
@@ -351,27 +319,12 @@ namespace Microsoft.Maui.Controls
         public IList<Setter> Setters { get; } = new List<Setter>();
     }
 
-    public abstract class Brush
-    {
-        public static implicit operator Brush(Color color) => new SolidColorBrush(color);
-    }
-
-    public sealed class SolidColorBrush : Brush
-    {
-        public SolidColorBrush() { }
-        public SolidColorBrush(Color color) => Color = color;
-        public Color? Color { get; set; }
-    }
-
     public class ResourceDictionary : Dictionary<string, object> { }
 }
 
 namespace Microsoft.Maui.Controls.Shapes
 {
-    public abstract class Shape : View, IShape
-    {
-        public Brush? Fill { get; set; }
-    }
+    public abstract class Shape : View, IShape { }
 
     public sealed class Ellipse : Shape { }
 

@@ -35,8 +35,6 @@ namespace Microsoft.Maui
     {
         public static Keyboard Default { get; } = new();
         public static Keyboard Telephone { get; } = new();
-        public static Keyboard Text { get; } = new();
-        public static Keyboard Numeric { get; } = new();
     }
 }
 

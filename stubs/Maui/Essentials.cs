@@ -18,7 +18,6 @@ namespace Microsoft.Maui.ApplicationModel
     public interface IAppInfo
     {
         string PackageName { get; }
-        string Name { get; }
         string VersionString { get; }
         string BuildString { get; }
     }
@@ -28,7 +27,6 @@ namespace Microsoft.Maui.ApplicationModel
         private sealed class Implementation : IAppInfo
         {
             public string PackageName => "com.kaizenapps.locator";
-            public string Name => "Zalrevio Locator";
             public string VersionString => "1.0";
             public string BuildString => "1";
         }
@@ -147,7 +145,6 @@ namespace Microsoft.Maui.Storage
     public static class FileSystem
     {
         public static string CacheDirectory { get; } = Directory.CreateTempSubdirectory("zalrevio-cache").FullName;
-        public static string AppDataDirectory { get; } = Directory.CreateTempSubdirectory("zalrevio-data").FullName;
 
         /// <summary>Reads the app's packaged assets (src/Resources/Raw, copied beside the build as Raw/).</summary>
         public static Task<Stream> OpenAppPackageFileAsync(string filename)

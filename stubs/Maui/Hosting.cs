@@ -25,15 +25,13 @@ namespace Microsoft.Maui
 
 namespace Microsoft.Maui.Hosting
 {
-    public sealed class MauiApp : IDisposable
+    public sealed class MauiApp
     {
         internal MauiApp(IServiceProvider services) => Services = services;
 
         public IServiceProvider Services { get; }
 
         public static MauiAppBuilder CreateBuilder(bool useDefaults = true) => new();
-
-        public void Dispose() => (Services as IDisposable)?.Dispose();
     }
 
     public sealed class MauiAppBuilder
