@@ -39,8 +39,9 @@ public class AndroidTests : AppTest
         // Once the mute ends, the next request is the only one answered.
         Get<ISettingsStore>().DisableMute();
         await Sms(SmsProtocol.BuildRequest("Ann", "cd34"));
-        await Until(() => Host.SentSms.Count > 0);
+        await Until(() => Get<IPingStore>().All().Count > 0);
         Assert.Equal("cd34", Assert.Single(Get<IPingStore>().All()).CorrelationId);
+        Assert.Single(Host.SentSms);
         Assert.Equal("cd34", Sent(0).CorrelationId);
     }
 
