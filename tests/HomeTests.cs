@@ -120,7 +120,7 @@ public class HomeTests : AppTest
     }
 
     [Fact]
-    public async Task ConnectMenuRefusesAnEmptyNumberOpensANewOneAndRevokesAKnownOne()
+    public async Task ConnectMenuRefusesAnEmptyNumberOpensANewOneAndRevokesOrDisconnectsAKnownOne()
     {
         Start();
         var page = Assert.IsType<HomePage>(Current);
@@ -133,6 +133,12 @@ public class HomeTests : AppTest
         Raise(page, "OnConnectMenuValidateClicked");
         Raise(page, "OnConnectMenuRevokeClicked");
         Assert.Equal(ContactPolicy.AskEachTime, Get<IPolicyStore>().PolicyFor(Ann));
+        // Disconnecting a contact with auto-pings also cancels its alarm.
+        Get<IPolicyStore>().SetAutoPingInterval(Ann, 60);
+        Get<IAutoPingScheduler>().Schedule(Ann, 60);
+        Raise(page, "OnConnectMenuDisconnectClicked");
+        Assert.False(Get<IPolicyStore>().IsTrusted(Ann));
+        Assert.Empty(Host.Alarms);
 
         entry.Text = "+4799999999";
         Raise(page, "OnConnectMenuValidateClicked");

@@ -73,7 +73,8 @@ public class PolicyStore : IPolicyStore
             try { await System.Threading.Tasks.Task.Delay(delay, token); }
             catch (System.Threading.Tasks.TaskCanceledException) { return; }
             if (token.IsCancellationRequested) return;
-            try { SweepExpiredAllows(); ScheduleNextExpiry(); } catch { }
+            // The sweep changes the list the screens read, so it runs on the main thread.
+            MainThread.BeginInvokeOnMainThread(() => { try { SweepExpiredAllows(); ScheduleNextExpiry(); } catch { } });
         }, token);
     }
 

@@ -12,6 +12,7 @@ public class AndroidContactsService : IContactsService
 {
     private List<PhoneContact>? _cache;
     private bool _cacheReady;
+    private int _generation;
 
     public bool HasContactsPermission
     {
@@ -30,6 +31,7 @@ public class AndroidContactsService : IContactsService
     public Task<IReadOnlyList<PhoneContact>> LoadAllAsync()
     {
         if (_cacheReady && _cache != null) return Task.FromResult<IReadOnlyList<PhoneContact>>(_cache);
+        var generation = _generation;
 
         return Task.Run<IReadOnlyList<PhoneContact>>(() =>
         {
@@ -65,11 +67,11 @@ public class AndroidContactsService : IContactsService
                     while (cursor.MoveToNext())
                     {
                         var id = cursor.GetString(idxId) ?? "";
-                        if (string.IsNullOrEmpty(id) || !seen.Add(id)) continue;
+                        if (string.IsNullOrEmpty(id)) continue;
 
                         var name = cursor.GetString(idxName) ?? "Unknown";
                         var number = cursor.GetString(idxNumber) ?? "";
-                        if (string.IsNullOrEmpty(number)) continue;
+                        if (string.IsNullOrEmpty(number) || !seen.Add(id)) continue;
 
                         list.Add(new PhoneContact(id, name, number.Trim()));
                     }
@@ -81,6 +83,8 @@ public class AndroidContactsService : IContactsService
                 return list;
             }
 
+            // A load that Invalidate overtook leaves the cache empty.
+            if (generation != _generation) return list;
             _cache = list;
             _cacheReady = true;
             return list;
@@ -89,6 +93,7 @@ public class AndroidContactsService : IContactsService
 
     public void Invalidate()
     {
+        _generation++;
         _cache = null;
         _cacheReady = false;
     }
@@ -119,7 +124,7 @@ public class AndroidContactsService : IContactsService
             byte[]? result = null;
             try
             {
-                if (!HasContactsPermission) { _photoCache[key] = null; return null; }
+                if (!HasContactsPermission) return null; // not cached, so a later grant shows the photo
 
                 var resolver = global::Android.App.Application.Context.ContentResolver;
                 if (resolver == null) { _photoCache[key] = null; return null; }

@@ -94,8 +94,8 @@ public class LocationReplyForegroundService : Service
 
     private void StopSelfSafe(int startId)
     {
-        try { StopForeground(StopForegroundFlags.Remove); } catch { }
-        try { StopSelfResult(startId); } catch { }
+        // Only the newest job's end stops the service; an earlier one leaves it in the foreground.
+        try { if (StopSelfResult(startId)) StopForeground(StopForegroundFlags.Remove); } catch { }
     }
 
     private static async Task DoWorkAsync(string sender, string corrId)
@@ -137,9 +137,8 @@ public class LocationReplyForegroundService : Service
                     Status = PingStatus.Incoming
                 };
                 var loc = await location.GetCurrentAsync(settingsStore.Accuracy);
-                if (loc != null)
+                if (loc != null && await sms.SendAsync(sender, SmsProtocol.BuildLocationReply(loc.Latitude, loc.Longitude, corrId, loc.When)))
                 {
-                    var sa = SmsProtocol.BuildLocationReply(loc.Latitude, loc.Longitude, corrId, loc.When); await sms.SendAsync(sender, sa);
                     evt.Latitude = loc.Latitude;
                     evt.Longitude = loc.Longitude;
                     evt.AccuracyMeters = loc.AccuracyMeters;
