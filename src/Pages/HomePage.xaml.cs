@@ -91,8 +91,7 @@ public partial class HomePage : ContentPage
         _longPressCts?.Cancel();
         _longPressCts = new System.Threading.CancellationTokenSource();
         var token = _longPressCts.Token;
-        var btn = sender as Button;
-        var evt = btn?.CommandParameter as Models.PingEvent;
+        var evt = (sender as Button)?.CommandParameter as Models.PingEvent;
         if (evt == null) return;
         // Suppress the long-press popup while in selection mode — the
         // tap command will toggle selection instead.
@@ -104,12 +103,12 @@ public partial class HomePage : ContentPage
             if (token.IsCancellationRequested) return;
             Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
             {
-                var ContactsAction = await DisplayActionSheet("Replay", null, null,
+                var action = await DisplayActionSheet("Replay", null, null,
                     "🔁  Go to Replay Room",
                     "🛡  Show who was notified");
-                if (ContactsAction == "🛡  Show who was notified")
+                if (action == "🛡  Show who was notified")
                     _vm.OpenContactPrompt(evt);
-                else if (ContactsAction == "🔁  Go to Replay Room")
+                else if (action == "🔁  Go to Replay Room")
                     _vm.OpenReplay(evt);
             });
         }, token);
@@ -126,8 +125,7 @@ public partial class HomePage : ContentPage
         _longPressCts?.Cancel();
         _longPressCts = new System.Threading.CancellationTokenSource();
         var token = _longPressCts.Token;
-        var btn = sender as Button;
-        var c = btn?.CommandParameter as Models.TrustedContact;
+        var c = (sender as Button)?.CommandParameter as Models.TrustedContact;
         if (c == null) return;
 
         _ = Task.Run(async () =>

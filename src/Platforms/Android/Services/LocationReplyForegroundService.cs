@@ -81,7 +81,7 @@ public class LocationReplyForegroundService : Service
 
     private void EnsureChannel()
     {
-        if ((int)global::Android.OS.Build.VersionCodes.O > (int)Build.VERSION.SdkInt) return;
+        if (Build.VersionCodes.O > (int)Build.VERSION.SdkInt) return;
         if (GetSystemService(NotificationService) is not NotificationManager nm) return;
         if (nm.GetNotificationChannel(ChannelId) != null) return;
 
@@ -126,14 +126,14 @@ public class LocationReplyForegroundService : Service
             case ContactPolicy.AlwaysAllow:
             case ContactPolicy.Family:
                 policyStore.RecordIncomingRequest(sender);
-                var nameSa = contacts != null ? await contacts.ResolveNameAsync(sender) : null;
+                var name = contacts != null ? await contacts.ResolveNameAsync(sender) : null;
                 var evt = new PingEvent
                 {
                     CorrelationId = corrId,
                     Direction = PingDirection.Received,
                     PeerNumber = sender,
-                    PeerName = nameSa ?? sender,
-                    IsContactSaved = !string.IsNullOrEmpty(nameSa),
+                    PeerName = name ?? sender,
+                    IsContactSaved = !string.IsNullOrEmpty(name),
                     Status = PingStatus.Incoming
                 };
                 var loc = await location.GetCurrentAsync(settingsStore.Accuracy);
