@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using JallaTec.Models;
+using JallaTec.Platforms.Android.Services;
 using JallaTec.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -9,18 +10,17 @@ namespace JallaTec;
 
 /// <summary>Driven by the system alarm: fire an auto-ping then reschedule the peer.</summary>
 [BroadcastReceiver(Enabled = true, Exported = false)]
-[IntentFilter(new[] { "com.kaizenapps.locator.AUTOPING_TRIGGER" })]
+[IntentFilter(new[] { AndroidAutoPingScheduler.TriggerAction })]
 public class AutoPingTriggerReceiver : BroadcastReceiver
 {
     public override void OnReceive(Context context, Intent intent)
     {
-        if (intent?.Action != "com.kaizenapps.locator.AUTOPING_TRIGGER") return;
-        string? number = intent.GetStringExtra("klocator.autoping.number");
-        string? eventId = intent.GetStringExtra("klocator.autoping.eventid");
+        if (intent?.Action != AndroidAutoPingScheduler.TriggerAction) return;
+        string? number = intent.GetStringExtra(AndroidAutoPingScheduler.ExtraNumber);
+        string? eventId = intent.GetStringExtra(AndroidAutoPingScheduler.ExtraEventId);
         if (string.IsNullOrEmpty(number)) return;
 
         PowerManager.WakeLock? wakeLock = null;
-        BroadcastReceiver.PendingResult? pending = null;
         try
         {
             var pm = (PowerManager?)context?.GetSystemService(Context.PowerService);
@@ -29,7 +29,7 @@ public class AutoPingTriggerReceiver : BroadcastReceiver
         }
         catch { }
 
-        pending = base.GoAsync();
+        var pending = base.GoAsync();
 
         _ = Task.Run(async () =>
         {

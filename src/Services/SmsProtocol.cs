@@ -111,7 +111,7 @@ public static class SmsProtocol
     }
 
     public static string BuildDenyReply(string correlationId)
-        => "ZalrevioLocator: I can't share my location right now.  [KZL-DENY:" + correlationId + "]";
+        => $"{Brand}: I can't share my location right now.  [KZL-DENY:{correlationId}]";
 
     public static string BuildSosRequest(string askerName, string correlationId)
         => $"{Brand}: \U0001F6A8 EMERGENCY \u2014 {askerName} is requesting your location urgently. Please respond.  [KZL-SOS:{correlationId}]";

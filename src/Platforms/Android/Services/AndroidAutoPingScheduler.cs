@@ -34,7 +34,7 @@ public class AndroidAutoPingScheduler : IAutoPingScheduler
         APendingIntent? pi = BuildPendingIntent(ctx, number, mutable: false, createIfNeeded: true);
         if (pi is null) return;
 
-        long triggerAt = global::Java.Lang.JavaSystem.CurrentTimeMillis() + (long)minutes * 60_000L;
+        long triggerAt = global::Java.Lang.JavaSystem.CurrentTimeMillis() + minutes * 60_000L;
 
         try
         {
@@ -88,7 +88,7 @@ public class AndroidAutoPingScheduler : IAutoPingScheduler
         APendingIntent? pi = BuildOneShotPendingIntent(ctx, number, eventId, createIfNeeded: true);
         if (pi is null) return;
 
-        long triggerAt = global::Java.Lang.JavaSystem.CurrentTimeMillis() + (long)minutesFromNow * 60_000L;
+        long triggerAt = global::Java.Lang.JavaSystem.CurrentTimeMillis() + minutesFromNow * 60_000L;
         try
         {
             am.SetAndAllowWhileIdle(AlarmType.RtcWakeup, triggerAt, pi);

@@ -21,7 +21,7 @@ public class AndroidNotificationService : INotificationService
     {
         try
         {
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 26) return;
+            if ((int)Build.VERSION.SdkInt < Build.VersionCodes.O) return;
             var mgr = (NotificationManager?)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.NotificationService);
             if (mgr == null) return;
             if (mgr.GetNotificationChannel(ChannelIncoming) == null)
